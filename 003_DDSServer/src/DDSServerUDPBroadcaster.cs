@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using Microsoft.Win32;
 using DDSErrorLib;
+using DDSServerNotifications;
 using NICManagement;
 using DBackupCommsEngine;
 using DDSProfileManagement;

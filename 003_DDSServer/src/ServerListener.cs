@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using Microsoft.Win32;
 
 using DDSErrorLib;
+using DDSServerNotifications;
 
 namespace DDSServer
 {

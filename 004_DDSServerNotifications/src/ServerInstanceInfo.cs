@@ -3,7 +3,7 @@ using System.Configuration;
 
 namespace DDSServerNotifications
 {
-    class ServerInstanceInfo
+    public class ServerInstanceInfo
     {
         /// <summary>
         /// A non-blank InstanceName setting gives each instance its own key, for example

@@ -1,0 +1,231 @@
+/* Stand-in for kernel32's named kernel objects: CreateMutex, ReleaseMutex, CreateEvent, SetEvent,
+ * ResetEvent, WaitForSingleObject and CloseHandle. A named object is a POSIX shared memory segment that
+ * every process opening the same name maps; the mutex is a process-shared robust recursive pthread mutex,
+ * the event a process-shared semaphore. Each handle holds a shared flock on its segment, so the name is
+ * removed when the last handle anywhere is closed (or its process ends), as on Windows. */
+#include "w32standin.h"
+#include <errno.h>
+#include <fcntl.h>
+#include <pthread.h>
+#include <semaphore.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/file.h>
+#include <sys/mman.h>
+#include <sys/stat.h>
+#include <time.h>
+#include <unistd.h>
+
+struct w32_event_state {
+	pthread_mutex_t lock;
+	sem_t sem;	/* 1 = signalled */
+	int manual;
+};
+
+/* Serialises creating, opening and removing names across processes. */
+static int namespace_lock(void)
+{
+	int fd = shm_open("/w32standin.lock", O_RDWR | O_CREAT, 0666);
+	if (fd >= 0) {
+		fchmod(fd, 0666);
+		flock(fd, LOCK_EX);
+	}
+	return fd;
+}
+
+struct w32_object *w32_object_open(int kind, const char *name, size_t size, int create,
+	void (*init)(void *state, int a, int b), int a, int b)
+{
+	struct w32_object *o = calloc(1, sizeof *o);
+	int lock = -1, existed = 0;
+	struct stat st;
+	char *c;
+
+	if (!o) {
+		w32_set_error(ERROR_NOT_ENOUGH_MEMORY);
+		return NULL;
+	}
+	if (!name || !*name) {
+		o->fd = memfd_create("w32standin", MFD_CLOEXEC);
+	} else if (snprintf(o->shm, sizeof o->shm, "/w32standin.%s.%s",
+			kind == W32_MUTEX ? "mutex" : kind == W32_EVENT ? "event" : "section", name) >= (int)sizeof o->shm) {
+		free(o);
+		w32_set_error(ERROR_FILENAME_EXCED_RANGE);
+		return NULL;
+	} else {
+		for (c = o->shm + 1; *c; c++)
+			if (*c == '/')
+				*c = '\\';
+		lock = namespace_lock();
+		o->fd = create ? shm_open(o->shm, O_RDWR | O_CREAT | O_EXCL, 0666) : -1;
+		if (o->fd < 0 && (!create || errno == EEXIST)) {
+			o->fd = shm_open(o->shm, O_RDWR, 0);
+			existed = 1;
+		}
+	}
+	if (o->fd < 0) {
+		DWORD err = w32_error_from_errno(errno);
+		if (lock >= 0)
+			close(lock);
+		free(o);
+		w32_set_error(err);
+		return NULL;
+	}
+	if (!existed) {
+		fchmod(o->fd, 0666);
+		ftruncate(o->fd, (off_t)size);
+	}
+	fstat(o->fd, &st);
+	o->size = (size_t)st.st_size;
+	if (o->shm[0])
+		flock(o->fd, LOCK_SH);
+	if (init) {
+		o->state = mmap(NULL, o->size, PROT_READ | PROT_WRITE, MAP_SHARED, o->fd, 0);
+		if (!existed)
+			init(o->state, a, b);
+	}
+	if (lock >= 0)
+		close(lock);
+	w32_handle_add(&o->h, kind, o);
+	w32_set_error(create && existed ? ERROR_ALREADY_EXISTS : 0);
+	return o;
+}
+
+BOOL w32_object_close(struct w32_object *o)
+{
+	if (o->state)
+		munmap(o->state, o->size);
+	if (o->shm[0]) {
+		int lock = namespace_lock();
+		if (flock(o->fd, LOCK_EX | LOCK_NB) == 0)
+			shm_unlink(o->shm);
+		close(o->fd);
+		close(lock);
+	} else {
+		close(o->fd);
+	}
+	free(o);
+	return TRUE;
+}
+
+WINAPI BOOL CloseHandle(HANDLE h)
+{
+	struct w32_handle *o = w32_handle_find(h, W32_MUTEX | W32_EVENT | W32_MAPPING | W32_FIND, 1);
+	if (!o)
+		return FALSE;
+	return o->kind == W32_FIND ? w32_find_close(o) : w32_object_close((struct w32_object *)o);
+}
+
+static void mutex_init(void *state, int owned, int unused)
+{
+	pthread_mutexattr_t ma;
+	pthread_mutexattr_init(&ma);
+	pthread_mutexattr_setpshared(&ma, PTHREAD_PROCESS_SHARED);
+	pthread_mutexattr_setrobust(&ma, PTHREAD_MUTEX_ROBUST);
+	pthread_mutexattr_settype(&ma, PTHREAD_MUTEX_RECURSIVE);
+	pthread_mutex_init(state, &ma);
+	pthread_mutexattr_destroy(&ma);
+	if (owned)
+		pthread_mutex_lock(state);
+}
+
+static void event_init(void *state, int manual, int initial)
+{
+	struct w32_event_state *e = state;
+	mutex_init(&e->lock, 0, 0);
+	sem_init(&e->sem, 1, initial ? 1 : 0);
+	e->manual = manual;
+}
+
+WINAPI HANDLE CreateMutex(void *sa, BOOL bInitialOwner, const char *lpName)
+{
+	return w32_object_open(W32_MUTEX, lpName, sizeof(pthread_mutex_t), 1, mutex_init, bInitialOwner, 0);
+}
+
+WINAPI BOOL ReleaseMutex(HANDLE h)
+{
+	struct w32_object *o = (struct w32_object *)w32_handle_find(h, W32_MUTEX, 0);
+	if (!o)
+		return FALSE;
+	if (pthread_mutex_unlock(o->state)) {
+		w32_set_error(ERROR_NOT_OWNER);
+		return FALSE;
+	}
+	return TRUE;
+}
+
+WINAPI HANDLE CreateEvent(void *sa, BOOL bManualReset, BOOL bInitialState, const char *lpName)
+{
+	return w32_object_open(W32_EVENT, lpName, sizeof(struct w32_event_state), 1, event_init, bManualReset, bInitialState);
+}
+
+static void lock_event(struct w32_event_state *e)
+{
+	if (pthread_mutex_lock(&e->lock) == EOWNERDEAD)
+		pthread_mutex_consistent(&e->lock);
+}
+
+WINAPI BOOL SetEvent(HANDLE h)
+{
+	struct w32_object *o = (struct w32_object *)w32_handle_find(h, W32_EVENT, 0);
+	struct w32_event_state *e;
+	int v;
+	if (!o)
+		return FALSE;
+	e = o->state;
+	lock_event(e);
+	if (sem_getvalue(&e->sem, &v) == 0 && v <= 0)
+		sem_post(&e->sem);
+	pthread_mutex_unlock(&e->lock);
+	return TRUE;
+}
+
+WINAPI BOOL ResetEvent(HANDLE h)
+{
+	struct w32_object *o = (struct w32_object *)w32_handle_find(h, W32_EVENT, 0);
+	struct w32_event_state *e;
+	if (!o)
+		return FALSE;
+	e = o->state;
+	lock_event(e);
+	while (sem_trywait(&e->sem) == 0)
+		;
+	pthread_mutex_unlock(&e->lock);
+	return TRUE;
+}
+
+WINAPI DWORD WaitForSingleObject(HANDLE h, DWORD ms)
+{
+	struct w32_object *o = (struct w32_object *)w32_handle_find(h, W32_MUTEX | W32_EVENT, 0);
+	struct timespec t;
+	int r;
+	if (!o)
+		return WAIT_FAILED;
+	clock_gettime(CLOCK_MONOTONIC, &t);
+	t.tv_sec += ms / 1000;
+	t.tv_nsec += (long)(ms % 1000) * 1000000L;
+	if (t.tv_nsec >= 1000000000L) {
+		t.tv_sec++;
+		t.tv_nsec -= 1000000000L;
+	}
+	if (o->h.kind == W32_MUTEX) {
+		r = ms == 0 ? pthread_mutex_trylock(o->state)
+			: ms == INFINITE ? pthread_mutex_lock(o->state)
+			: pthread_mutex_clocklock(o->state, CLOCK_MONOTONIC, &t);
+		if (r == EOWNERDEAD) {
+			pthread_mutex_consistent(o->state);
+			return WAIT_ABANDONED_0;
+		}
+	} else {
+		struct w32_event_state *e = o->state;
+		do
+			r = ms == 0 ? sem_trywait(&e->sem)
+				: ms == INFINITE ? sem_wait(&e->sem)
+				: sem_clockwait(&e->sem, CLOCK_MONOTONIC, &t);
+		while (r && errno == EINTR);
+		if (!r && e->manual)
+			sem_post(&e->sem);
+	}
+	return r ? WAIT_TIMEOUT : WAIT_OBJECT_0;
+}
