@@ -414,6 +414,9 @@ namespace DDSServerNotifications
                 {
                     case 1:
                         smtpClient.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
+                        // The folder comes from the application's mail configuration, which Mono's
+                        // SmtpClient does not read by itself.
+                        smtpClient.PickupDirectoryLocation = ((System.Net.Configuration.SmtpSection)System.Configuration.ConfigurationManager.GetSection("system.net/mailSettings/smtp")).SpecifiedPickupDirectory.PickupDirectoryLocation;
                         break;
                     case 2:
                         smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;

@@ -309,9 +309,7 @@ namespace RSRepoXFer
             }
             else
             {
-                // On the UI thread the dialog's result is thrown away, so CO keeps whatever value
-                // was passed in.
-                SkipPrompt_ThreadUnsafe(CO, filename);
+                CO = SkipPrompt_ThreadUnsafe(CO, filename);
             }
 
         }

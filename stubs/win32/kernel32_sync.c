@@ -1,8 +1,8 @@
 /* Stand-in for kernel32's named kernel objects: CreateMutex, ReleaseMutex, CreateEvent, SetEvent,
  * ResetEvent, WaitForSingleObject and CloseHandle. A named object is a POSIX shared memory segment that
  * every process opening the same name maps; the mutex is a process-shared robust recursive pthread mutex,
- * the event a process-shared semaphore. Each handle holds a shared flock on its segment, so the name is
- * removed when the last handle anywhere is closed (or its process ends), as on Windows. */
+ * the event a process-shared semaphore. Each handle holds a shared flock on its segment: a name that no
+ * handle holds any more (closed, or its process ended) is gone, as on Windows. */
 #include "w32standin.h"
 #include <errno.h>
 #include <fcntl.h>
@@ -58,11 +58,16 @@ struct w32_object *w32_object_open(int kind, const char *name, size_t size, int 
 			if (*c == '/')
 				*c = '\\';
 		lock = namespace_lock();
-		o->fd = create ? shm_open(o->shm, O_RDWR | O_CREAT | O_EXCL, 0666) : -1;
-		if (o->fd < 0 && (!create || errno == EEXIST)) {
-			o->fd = shm_open(o->shm, O_RDWR, 0);
-			existed = 1;
+		o->fd = shm_open(o->shm, O_RDWR, 0);
+		if (o->fd >= 0 && flock(o->fd, LOCK_EX | LOCK_NB) == 0) {	/* no handle holds it: left by processes that ended */
+			shm_unlink(o->shm);
+			close(o->fd);
+			o->fd = -1;
+			errno = ENOENT;
 		}
+		existed = o->fd >= 0;
+		if (!existed && create)
+			o->fd = shm_open(o->shm, O_RDWR | O_CREAT | O_EXCL, 0666);
 	}
 	if (o->fd < 0) {
 		DWORD err = w32_error_from_errno(errno);

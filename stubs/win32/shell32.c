@@ -65,7 +65,7 @@ WINAPI void *SHGetFileInfo(const char *pszPath, DWORD dwFileAttributes, SHFILEIN
 			strcpy(psfi->szTypeName, "File folder");
 		else if (ext && ext[1]) {
 			snprintf(psfi->szTypeName, sizeof psfi->szTypeName, "%s File", ext + 1);
-			for (ext = psfi->szTypeName; *ext != ' '; ext++)
+			for (ext = psfi->szTypeName; *ext && *ext != ' '; ext++)
 				*ext = (char)toupper((unsigned char)*ext);
 		} else
 			strcpy(psfi->szTypeName, "File");

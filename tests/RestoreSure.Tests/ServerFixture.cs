@@ -1,0 +1,150 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Microsoft.Win32;
+using DBackupCommsEngine;
+using DDSServerNotifications;
+
+// The backup server started in this process as DDSServer's Main starts it (DDSServer.Program.Start/Stop), with
+// its own registry values, windir (holding the default server policy) and data folder under a temp folder.
+// new ServerFixture() starts it; new ServerFixture(false) lets a test change registry values (ServerKey) or
+// policy values (SetPolicyValue) first and call Start(). Dispose stops it and removes the key and the folder.
+public class ServerFixture : IDisposable
+{
+    public const string ProductKey = "TEST-PRODUCT-KEY";
+    public const string AdminPassword = "admin password";
+
+    public readonly string Folder = Path.Combine(Path.GetTempPath(), "server-" + Path.GetRandomFileName());
+    public readonly int Port = FreePort();
+    bool _started;
+
+    public ServerFixture() : this(true) { }
+
+    public ServerFixture(bool start)
+    {
+        Directory.CreateDirectory(Folder);
+        Environment.SetEnvironmentVariable("windir", Folder);
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, DDSProfileManagement.ServerPolicyManager.ServerPolicyFileName), PolicyPath);
+        SetPolicyValue("DataPath", Path.Combine(Folder, "DATA").Replace('/', '\\'));
+
+        uint[] hash = new uint[6];
+        StringBuilder passwordHash = new StringBuilder();
+        CHServices.CHGenerator generator = new CHServices.CHGenerator();
+        generator.GenerateCryptohash(Encoding.ASCII.GetBytes(AdminPassword), hash);
+        generator.ConvertHashToString(hash, passwordHash, false);
+
+        using (RegistryKey rk = ServerKey)
+        {
+            rk.SetValue("ServerPort", Port);
+            rk.SetValue("NICAffinity", "lo");
+            rk.SetValue("ProductKey", ProductKey);
+            rk.SetValue("LicenseKey", "TEST-LICENSE-KEY");
+            rk.SetValue("SNS", Guid.NewGuid().ToString());
+            rk.SetValue("PasswordHash", passwordHash.ToString());
+            rk.SetValue("SMTPServer_SMTPServerPort", 2525);
+            rk.SetValue("ServerWebServiceURL", "http://127.0.0.1:8181/ServerInformationOperations.asmx");
+            rk.SetValue("UDPMulticastAddress", "127.0.0.1");
+        }
+        if (start)
+            Start();
+    }
+
+    // The server's registry key, writable; the caller closes it
+    public RegistryKey ServerKey
+    {
+        get { return Registry.LocalMachine.CreateSubKey(ServerInstanceInfo.InstanceRegistryKey); }
+    }
+
+    public string PolicyPath
+    {
+        get { return Path.Combine(Folder, DDSProfileManagement.ServerPolicyManager.ServerPolicyFileName); }
+    }
+
+    public void SetPolicyValue(string name, string value)
+    {
+        throw new NotImplementedException();
+    }
+
+    public void Start()
+    {
+        DDSServer.Program.Start();
+        _started = true;
+    }
+
+    // A client connected to the server, once its listener accepts
+    public ServerClient Connect()
+    {
+        for (int i = 0; ; i++)
+        {
+            try { return new ServerClient(Port); }
+            catch (SocketException) { if (i == 50) throw; Thread.Sleep(100); }
+        }
+    }
+
+    public void Dispose()
+    {
+        if (_started)
+            DDSServer.Program.Stop();
+        Registry.LocalMachine.DeleteSubKeyTree(ServerInstanceInfo.InstanceRegistryKey, false);
+        Directory.Delete(Folder, true);
+    }
+
+    static int FreePort()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
+
+// A protocol client built on CommsEngine's header code. Request sends a header and, unless text is null, the
+// text as UTF-16 ending in "::"; it returns the reply's header (its extra data and body are not read).
+public class ServerClient : CommsEngine, IDisposable
+{
+    readonly TcpClient _client = new TcpClient();
+
+    public ServerClient(int port)
+    {
+        _client.Connect(IPAddress.Loopback, port);
+    }
+
+    public IPEndPoint LocalEndPoint
+    {
+        get { return (IPEndPoint)_client.Client.LocalEndPoint; }
+    }
+
+    public MsgHeader Request(DBackupMsgType msgType, string text)
+    {
+        byte[] data = Encoding.Unicode.GetBytes(text == null ? "" : text + "::");
+        MsgHeader header = new MsgHeader();
+        header.szSignature = szDDSMsgSignature;
+        header.msgType = msgType;
+        header.dataType = DBackupMsgDataType.DBackupMsgDataType_Literal;
+        header.lDataSize = data.Length;
+        byte[] buffer = new byte[m_iHeaderSizeInBytes + data.Length];
+        int headerSize = MsgHeaderToByteBuffer(buffer, header);
+        data.CopyTo(buffer, headerSize);
+        NetworkStream stream = _client.GetStream();
+        stream.Write(buffer, 0, buffer.Length);
+
+        int read = 0;
+        while (!ReceiveMsgHeader(buffer, read, ref header))
+        {
+            int count = stream.Read(buffer, read, m_iHeaderSizeInBytes - read);
+            if (count == 0)
+                throw new EndOfStreamException("The server closed the connection.");
+            read += count;
+        }
+        return header;
+    }
+
+    public void Dispose()
+    {
+        _client.Close();
+    }
+}
