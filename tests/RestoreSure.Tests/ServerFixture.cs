@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Xml;
 using Microsoft.Win32;
 using DBackupCommsEngine;
 using DDSServerNotifications;
@@ -65,7 +66,13 @@ public class ServerFixture : IDisposable
 
     public void SetPolicyValue(string name, string value)
     {
-        throw new NotImplementedException();
+        XmlDocument policy = new XmlDocument();
+        policy.Load(PolicyPath);
+        XmlElement element = policy.DocumentElement[name];
+        if (element == null)
+            element = (XmlElement)policy.DocumentElement.AppendChild(policy.CreateElement(name));
+        element.InnerText = value;
+        policy.Save(PolicyPath);
     }
 
     public void Start()
