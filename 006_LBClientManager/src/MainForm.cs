@@ -1234,6 +1234,8 @@ namespace LBClientManager
       // Cancel returns true if shutdown can occur
       if (this.DoCancel())
       {
+        // Application.Exit raises Closing, which must not ask the same question again
+        this.Closing -= new System.ComponentModel.CancelEventHandler(this.MainForm_Closing);
         Application.Exit();
       }
     }

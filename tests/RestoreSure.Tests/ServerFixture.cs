@@ -22,9 +22,7 @@ public class ServerFixture : IDisposable
     public readonly int Port = FreePort();
     bool _started;
 
-    public ServerFixture() : this(true) { }
-
-    public ServerFixture(bool start)
+    public ServerFixture(bool start = true)
     {
         Directory.CreateDirectory(Folder);
         Environment.SetEnvironmentVariable("windir", Folder);

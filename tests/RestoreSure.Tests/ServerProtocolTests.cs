@@ -7,13 +7,13 @@ using DDSErrorLib;
 using Xunit;
 
 // Clients of the started server over loopback; the licence flag is off.
-public class ServerProtocolTests : IClassFixture<ServerFixture>
+public class ServerProtocolTests : IDisposable
 {
-    readonly ServerFixture _server;
+    readonly ServerFixture _server = new ServerFixture();
 
-    public ServerProtocolTests(ServerFixture server)
+    public void Dispose()
     {
-        _server = server;
+        _server.Dispose();
     }
 
     static void AssertReply(DBackupMsgType msgType, DDSErrors.DDSERROR error, MsgHeader reply)

@@ -98,8 +98,7 @@ namespace DBackupCommsEngine
 					List<XmlElement> versions = NewestFirst(Nodes(file, "Version"), "Date");
 					previousVersions.AddRange(versions.GetRange(1, versions.Count - 1));
 				}
-				previousVersions = NewestFirst(previousVersions, "Date");
-				previousVersions.Reverse();
+				previousVersions = previousVersions.OrderBy(v => DateOf(v, "Date")).ToList();
 
 				uint uiResult = 0;
 				int iNext = 0;

@@ -544,7 +544,7 @@ namespace ShellFileVersionsApp
                                                         szCreatedTicks,
                                                         szLastModifiedTicks,
                                                         fileSizeBytes,
-                                                        "",
+                                                        szTargetPathname,
                                                         false,
                                                         out ddsError );
             if (!bStatus)
