@@ -262,9 +262,9 @@ namespace DBackupCommsEngine
 			}
 		}
 
-		/////////////////////////////////////
-		// Backup sets and file versions   //
-		/////////////////////////////////////
+		///////////////////////////////////
+		// Backup sets and file versions //
+		///////////////////////////////////
 		public uint CreateBackupSet(string szClientName, string szSetName, uint uiFlags, out uint uiSetID)
 		{
 			lock(this)
