@@ -31,7 +31,6 @@ namespace RSRepoXFer
             // 
             ClientSize = new Size(360, 80);
             Controls.Add(CalculatingLabel);
-            ControlBox = false;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             Name = "CalcForm";
             ShowInTaskbar = false;

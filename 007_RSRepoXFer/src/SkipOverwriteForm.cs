@@ -124,7 +124,6 @@ namespace RSRepoXFer
             Controls.Add(ApplyToAllCheckBox);
             Controls.Add(ConflictFilenameLabel);
             Controls.Add(label1);
-            ControlBox = false;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             Name = "SkipOverwriteForm";
             ShowInTaskbar = false;

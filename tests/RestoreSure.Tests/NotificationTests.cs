@@ -21,7 +21,7 @@ public class NotificationTests
     static readonly string Host = SystemInformation.ComputerName;
 
     [Fact]
-    public void EachServerMailArrivesWithItsSubjectAndBody()
+    public void EachServerMailArrivesWithItsSubjectAndBodyAndABadRecipientListFails()
     {
         using (ServerFixture server = new ServerFixture(false))
         using (MailSink sink = new MailSink(server, false))
@@ -48,21 +48,13 @@ public class NotificationTests
             Assert.Contains("From: server@localhost", mails[0][2]);
             Assert.Contains("text/plain", mails[0][2]);
             Assert.Contains("text/html", mails[4][2]);
-        }
-    }
 
-    [Fact]
-    public void BadRecipientListIsReportedAsFailure()
-    {
-        using (ServerFixture server = new ServerFixture(false))
-        using (MailSink sink = new MailSink(server, false))
-        {
+            // A bad recipient list (an empty entry) is reported as failure, with its reason
             server.SetPolicyValue("NotificationTo", "admin@localhost;");
             string error;
             Assert.False(new ServerEmailerSync().SendEMail("Server Started.", "body", out error));
             Assert.NotEqual("", error);
-            Thread.Sleep(1000);
-            Assert.Empty(sink.Wait(0));
+            Assert.Equal(5, sink.Wait(0).Length);
         }
     }
 

@@ -60,7 +60,7 @@ public class RSRepoXFerTests : IDisposable
             lxc.EV_copyCanceled += files => m_Events.Add("canceled " + files.Count);
             lxc.EV_copyComplete += files => { m_Events.Add("complete " + files.Count); done.Set(); };
             lxc.CopyAsync(lc);
-            DateTime until = DateTime.Now.AddMinutes(1);
+            DateTime until = DateTime.Now.AddSeconds(20);
             while (!done.WaitOne(10) && DateTime.Now < until)
             {
                 Application.DoEvents();

@@ -28,25 +28,15 @@ public class ServerProtocolTests : IDisposable
         return client.Request(DBackupMsgType.DBackupMsgType_DDSClient_ServerLoginRequest, text);
     }
 
-    [Fact]
-    public void LoginWithProductKeySucceeds()
+    // The product key is compared ignoring case; a right admin password logs in as admin
+    [Theory]
+    [InlineData("test-product-key", DDSErrors.DDSERROR.DDSERROR_NO_ERROR)]
+    [InlineData("OTHER-KEY", DDSErrors.DDSERROR.DDSERROR_INVALID_SERVER_PRODUCT_KEY)]
+    [InlineData(ServerFixture.ProductKey + "\n" + ServerFixture.AdminPassword, DDSErrors.DDSERROR.DDSERROR_NO_ERROR)]
+    public void LoginAnswersForProductKeyAndPassword(string text, DDSErrors.DDSERROR error)
     {
         using (ServerClient client = _server.Connect())
-            AssertReply(DBackupMsgType.DBackupMsgType_DDSServer_ServerLoginResponse, DDSErrors.DDSERROR.DDSERROR_NO_ERROR, Login(client, ServerFixture.ProductKey.ToLower()));
-    }
-
-    [Fact]
-    public void LoginWithWrongProductKeyIsRefused()
-    {
-        using (ServerClient client = _server.Connect())
-            AssertReply(DBackupMsgType.DBackupMsgType_DDSServer_ServerLoginResponse, DDSErrors.DDSERROR.DDSERROR_INVALID_SERVER_PRODUCT_KEY, Login(client, "OTHER-KEY"));
-    }
-
-    [Fact]
-    public void LoginWithAdminPasswordSucceeds()
-    {
-        using (ServerClient client = _server.Connect())
-            AssertReply(DBackupMsgType.DBackupMsgType_DDSServer_ServerLoginResponse, DDSErrors.DDSERROR.DDSERROR_NO_ERROR, Login(client, ServerFixture.ProductKey + "\n" + ServerFixture.AdminPassword));
+            AssertReply(DBackupMsgType.DBackupMsgType_DDSServer_ServerLoginResponse, error, Login(client, text));
     }
 
     // The reply's lDataSize is the new challenge, a negative number, in place of INVALID_PASSWORD_ENCRYPTION_KEY
@@ -87,25 +77,27 @@ public class ServerProtocolTests : IDisposable
     [Fact]
     public void EveryOtherRequestAfterLoginIsNotLicensed()
     {
-        Dictionary<DBackupMsgType, DBackupMsgType> replies = new Dictionary<DBackupMsgType, DBackupMsgType>();
+        Dictionary<string, string> replies = new Dictionary<string, string>
+        {
+            { "DataInfo", "FolderInfoResponse" }, { "FileSDRequest", "FileSDResponse" }, { "FileRestoreRequest", "FileRestoreResponse" },
+            { "FileDeleteRequest", "FileDeleteResponse" }, { "FolderDeleteRequest", "FolderDeleteResponse" },
+            { "FileExistsRequest", "FileExistsResponse" }, { "BatchFileExistsRequest", "FileExistsResponse" },
+        };
         foreach (DBackupMsgType request in Enum.GetValues(typeof(DBackupMsgType)))
-            if (request.ToString().EndsWith("Request") && request.ToString().Contains("_DDSClient_"))
-                replies[request] = DBackupMsgType.DBackupMsgType_DDSServer_FolderInfoResponse;
-        replies.Remove(DBackupMsgType.DBackupMsgType_DDSClient_StoreRequest);
-        replies.Remove(DBackupMsgType.DBackupMsgType_DDSClient_ServerLoginRequest);
-        replies[DBackupMsgType.DBackupMsgType_DDSClient_DataInfo] = DBackupMsgType.DBackupMsgType_DDSServer_FolderInfoResponse;
-        replies[DBackupMsgType.DBackupMsgType_DDSClient_FileSDRequest] = DBackupMsgType.DBackupMsgType_DDSServer_FileSDResponse;
-        replies[DBackupMsgType.DBackupMsgType_DDSClient_FileRestoreRequest] = DBackupMsgType.DBackupMsgType_DDSServer_FileRestoreResponse;
-        replies[DBackupMsgType.DBackupMsgType_DDSClient_FileDeleteRequest] = DBackupMsgType.DBackupMsgType_DDSServer_FileDeleteResponse;
-        replies[DBackupMsgType.DBackupMsgType_DDSClient_FolderDeleteRequest] = DBackupMsgType.DBackupMsgType_DDSServer_FolderDeleteResponse;
-        replies[DBackupMsgType.DBackupMsgType_DDSClient_FileExistsRequest] = DBackupMsgType.DBackupMsgType_DDSServer_FileExistsResponse;
-        replies[DBackupMsgType.DBackupMsgType_DDSClient_BatchFileExistsRequest] = DBackupMsgType.DBackupMsgType_DDSServer_FileExistsResponse;
+        {
+            string name = request.ToString().Replace("DBackupMsgType_DDSClient_", "");
+            if (name.EndsWith("Request") && name != "StoreRequest" && name != "ServerLoginRequest" && !replies.ContainsKey(name))
+                replies[name] = "FolderInfoResponse";
+        }
 
         using (ServerClient client = _server.Connect())
         {
             Login(client, ServerFixture.ProductKey + "\n" + ServerFixture.AdminPassword);
-            foreach (KeyValuePair<DBackupMsgType, DBackupMsgType> pair in replies)
-                AssertReply(pair.Value, DDSErrors.DDSERROR.DDSERROR_NOT_LICENSED, client.Request(pair.Key, "FN=$ROOT\\client\\file.txt"));
+            foreach (KeyValuePair<string, string> pair in replies)
+            {
+                MsgHeader reply = client.Request((DBackupMsgType)Enum.Parse(typeof(DBackupMsgType), "DBackupMsgType_DDSClient_" + pair.Key), "FN=$ROOT\\client\\file.txt");
+                AssertReply((DBackupMsgType)Enum.Parse(typeof(DBackupMsgType), "DBackupMsgType_DDSServer_" + pair.Value), DDSErrors.DDSERROR.DDSERROR_NOT_LICENSED, reply);
+            }
         }
     }
 
