@@ -21,17 +21,17 @@ namespace F2FNAS
 		/// </summary>
 		public void GetFromRegistry(string szKey, ref bool bWriteBackPassword)
 		{
-			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(szKey, false))
+			// Not closed: the callers still hold the same key open, and under Mono closing one handle to a key
+			// path closes them all.
+			RegistryKey key = Registry.LocalMachine.OpenSubKey(szKey, false);
+			if (key == null)
 			{
-				if (key == null)
-				{
-					return;
-				}
-				iNASMode = Convert.ToInt32(key.GetValue("NASMode", iNASMode));
-				sNASDriveLetter = Convert.ToString(key.GetValue("NASDriveLetter", sNASDriveLetter));
-				sEncryptedNASShareUsername = Convert.ToString(key.GetValue("NASShareUsername", sEncryptedNASShareUsername));
-				sEncryptedNASSharePassword = Convert.ToString(key.GetValue("NASSharePassword", sEncryptedNASSharePassword));
+				return;
 			}
+			iNASMode = Convert.ToInt32(key.GetValue("NASMode", iNASMode));
+			sNASDriveLetter = Convert.ToString(key.GetValue("NASDriveLetter", sNASDriveLetter));
+			sEncryptedNASShareUsername = Convert.ToString(key.GetValue("NASShareUsername", sEncryptedNASShareUsername));
+			sEncryptedNASSharePassword = Convert.ToString(key.GetValue("NASSharePassword", sEncryptedNASSharePassword));
 		}
 	}
 }
