@@ -135,23 +135,38 @@ public class NotificationTests
     {
         using (ServerFixture server = new ServerFixture(false))
         using (Python portal = new Python(Path.Combine(server.Folder, "portal"), RepoFile("stubs/PortalStandIn/portal_standin.py"), "{0}"))
-        using (DDSServer.com.obnotra.www.ServerInformationOperations proxy = new DDSServer.com.obnotra.www.ServerInformationOperations())
         {
-            proxy.Url = "http://127.0.0.1:" + portal.Port + "/ServerInformationOperations.asmx";
-            DDSProfileManagement.ServerPolicyManager policy = new DDSProfileManagement.ServerPolicyManager(true);
-            policy.Load();
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml(policy.AsString());
+            // Under Mono the web services configuration replaces the application's own: the proxy runs in a domain of its own.
+            AppDomain domain = AppDomain.CreateDomain("portal", null, AppDomain.CurrentDomain.SetupInformation);
             Guid sns = Guid.NewGuid();
-            Assert.True(proxy.uploadPolicy(doc, sns, ServerFixture.ProductKey, "LK", Host, "0.0.0.0", 0, "4.0.0.0"));
-            Assert.True(proxy.uploadStats(doc, sns, ServerFixture.ProductKey, "LK", Host, "0.0.0.0", 0, "4.0.0.0"));
-            Assert.True(proxy.uploadVolumeStats(doc, sns, ServerFixture.ProductKey, "LK", Host, "0.0.0.0", 0, "4.0.0.0"));
+            domain.SetData("url", "http://127.0.0.1:" + portal.Port + "/ServerInformationOperations.asmx");
+            domain.SetData("sns", sns);
+            domain.DoCallBack(Upload);
+            Assert.Equal(new[] { true, true, true }, (bool[])domain.GetData("sent"));
+            AppDomain.Unload(domain);
 
             string[] files = Directory.GetFiles(Path.Combine(server.Folder, "portal")).OrderBy(f => f).ToArray();
             Assert.Equal(new[] { "0001-uploadPolicy.txt", "0002-uploadStats.txt", "0003-uploadVolumeStats.txt" }, files.Select(Path.GetFileName));
             string upload = File.ReadAllText(files[0]);
             Assert.StartsWith("operation: uploadPolicy\nsns: " + sns + "\ncomputerName: " + Host + "\n\n<ServerPolicy>", upload);
             Assert.Contains("<NotificationTo>admin@localhost</NotificationTo>", upload);
+        }
+    }
+
+    static void Upload()
+    {
+        using (DDSServer.com.obnotra.www.ServerInformationOperations proxy = new DDSServer.com.obnotra.www.ServerInformationOperations())
+        {
+            proxy.Url = (string)AppDomain.CurrentDomain.GetData("url");
+            Guid sns = (Guid)AppDomain.CurrentDomain.GetData("sns");
+            DDSProfileManagement.ServerPolicyManager policy = new DDSProfileManagement.ServerPolicyManager(true);
+            policy.Load();
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(policy.AsString());
+            AppDomain.CurrentDomain.SetData("sent", new[] {
+                proxy.uploadPolicy(doc, sns, ServerFixture.ProductKey, "LK", Host, "0.0.0.0", 0, "4.0.0.0"),
+                proxy.uploadStats(doc, sns, ServerFixture.ProductKey, "LK", Host, "0.0.0.0", 0, "4.0.0.0"),
+                proxy.uploadVolumeStats(doc, sns, ServerFixture.ProductKey, "LK", Host, "0.0.0.0", 0, "4.0.0.0") });
         }
     }
 

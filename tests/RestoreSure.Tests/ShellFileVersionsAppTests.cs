@@ -74,7 +74,8 @@ public class ShellFileVersionsAppTests : IClassFixture<ServerFixture>, IDisposab
 
     // Shows drive C: of the backup set, holding the folder Docs and the given drive entries, selects all its
     // entries and restores them with Form1's Restore command; each prompt is noted with the progress bar's
-    // value/maximum and answered in turn ("Stop" presses the progress dialog's Cancel, then answers Yes).
+    // value/maximum and answered in turn ("Stop" presses the progress dialog's Cancel, then answers Yes; an
+    // unexpected prompt gets Cancel).
     DialogResult Restore(BaseTreeNode docs, string[] files, params string[] answers)
     {
         Open(ServerFixture.ProductKey);
@@ -96,13 +97,14 @@ public class ShellFileVersionsAppTests : IClassFixture<ServerFixture>, IDisposab
                     SFVAFileOverwriteDlg replace = prompt as SFVAFileOverwriteDlg;
                     Form progress = Application.OpenForms.OfType<SFVARestoreProgressDlg>().Single();
                     ProgressBar bar = Find<ProgressBar>(progress, "radProgressBar");
-                    string answer = answers[_prompts.Count];
+                    string answer = _prompts.Count < answers.Length ? answers[_prompts.Count] : "Cancel";
                     _prompts.Add(bar.Value + "/" + bar.Maximum + " " + (replace != null ? Find<Label>(prompt, "MessageLabel").Text
                         : (string)prompt.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(prompt)));
                     if (replace != null)
                         Find<Button>(prompt, "radButton" + answer).PerformClick();
                     else if (answer == "Stop")
                     {
+                        progress.Enabled = true;  // as between two prompts
                         Find<Button>(progress, "radButtonCancel").PerformClick();
                         prompt.DialogResult = DialogResult.Yes;
                     }
@@ -153,10 +155,10 @@ public class ShellFileVersionsAppTests : IClassFixture<ServerFixture>, IDisposab
     }
 
     // Files inside a selected folder that already exist in the target are only restored when the user agrees;
-    // expected: R<n> = the replace prompt, E<n> = the refusal, for the n-th file
+    // expected: R<file> = the replace prompt, E<file> = the refusal, for files a, b and c (the 1st to 3rd)
     [Theory]
-    [InlineData("No YesToAll Yes Yes", "R1 R2 E2 E3")]
-    [InlineData("Cancel", "R1")]
+    [InlineData("No YesToAll Yes Yes", "Ra Rb Eb Ec")]
+    [InlineData("Cancel", "Ra")]
     public void AnExistingFileIsReplacedOnlyAsAnswered(string answers, string expected)
     {
         foreach (string name in new[] { "a.txt", "b.txt", "c.txt" })
@@ -164,7 +166,7 @@ public class ShellFileVersionsAppTests : IClassFixture<ServerFixture>, IDisposab
 
         Assert.Equal(DialogResult.OK, Restore(Folder("Docs", true, "a.txt", "b.txt", "c.txt"), new string[0], answers.Split(' ')));
 
-        Assert.Equal(expected.Split(' ').Select(p => p[0] == 'R' ? Replace(p[1] - '0', "abc"[p[1] - '1'] + ".txt") : Error(p[1] - '0', "Docs\\" + "abc"[p[1] - '1'] + ".txt")), _prompts);
+        Assert.Equal(expected.Split(' ').Select(p => p[0] == 'R' ? Replace(p[1] - 'a' + 1, p[1] + ".txt") : Error(p[1] - 'a' + 1, "Docs\\" + p[1] + ".txt")), _prompts);
     }
 
     // A folder not yet browsed is loaded through the form from the dialog's worker; the refusal ends the restore
