@@ -11,17 +11,16 @@ using Xunit;
 
 // The browser against the started, unlicensed server: it logs in, and every listing and restore is refused.
 // Restores run on entries a test hands the form; the prompts are answered from a timer on the form's thread.
-public class ShellFileVersionsAppTests : IClassFixture<ServerFixture>, IDisposable
+public class ShellFileVersionsAppTests : IDisposable
 {
     const string Refusal = "The server is not licensed (-103)";
-    readonly ServerFixture _server;
+    readonly ServerFixture _server = new ServerFixture();
     readonly string _target = Path.Combine(Path.GetTempPath(), "sfva-" + Path.GetRandomFileName());
     readonly List<string> _prompts = new List<string>();
     Form1 _form;
 
-    public ShellFileVersionsAppTests(ServerFixture server)
+    public ShellFileVersionsAppTests()
     {
-        _server = server;
         Directory.CreateDirectory(Path.Combine(_target, "Docs"));
     }
 
@@ -29,6 +28,7 @@ public class ShellFileVersionsAppTests : IClassFixture<ServerFixture>, IDisposab
     {
         _form.Dispose();
         Directory.Delete(_target, true);
+        _server.Dispose();
     }
 
     void Open(string productKey)
