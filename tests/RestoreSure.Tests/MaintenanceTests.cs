@@ -1,9 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
@@ -24,7 +21,7 @@ public class MaintenanceTests
     public void SizeCheckDiscardsAndReportsAFullVolume()
     {
         using (ServerFixture server = Server())
-        using (MailSink mail = new MailSink(server))
+        using (MailSink mail = new MailSink(server, false))
         {
             server.SetPolicyValue("MinFreeDiskSpaceMB", "100000000");
             Store store = new Store(server);
@@ -46,7 +43,7 @@ public class MaintenanceTests
     public void PeriodicMaintenanceCleansTheStoreAndMailsChecksumErrors()
     {
         using (ServerFixture server = Server())
-        using (MailSink mail = new MailSink(server))
+        using (MailSink mail = new MailSink(server, false))
         {
             using (RegistryKey rk = server.ServerKey)
                 rk.SetValue("HoursBetweenMaintenance", "0.002");
@@ -83,7 +80,7 @@ public class MaintenanceTests
     public void BackupSetReportIsMailedAsHtmlTable()
     {
         using (ServerFixture server = Server())
-        using (MailSink mail = new MailSink(server))
+        using (MailSink mail = new MailSink(server, false))
         {
             using (RegistryKey rk = server.ServerKey)
                 rk.SetValue("BackupSetReportInitialDelayDays", "0.00001");
@@ -343,38 +340,6 @@ public class MaintenanceTests
         static string Date(double ageDays)
         {
             return DateTime.Now.AddDays(-ageDays).ToString("s");
-        }
-    }
-
-    // aiosmtpd on a free loopback port, set as the server's SMTP port; it keeps each mail under <Folder>/mail/new
-    class MailSink : IDisposable
-    {
-        readonly Process _process;
-        readonly string _folder;
-
-        public MailSink(ServerFixture server)
-        {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            _folder = Path.Combine(server.Folder, "mail");
-            _process = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + port + " -c aiosmtpd.handlers.Mailbox " + _folder)
-                { UseShellExecute = false });
-            using (RegistryKey rk = server.ServerKey)
-                rk.SetValue("SMTPServer_SMTPServerPort", port);
-            WaitFor(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; } }, 10);
-        }
-
-        public string[] Mails
-        {
-            get { string folder = Path.Combine(_folder, "new"); return Directory.Exists(folder) ? Directory.GetFiles(folder).Select(f => File.ReadAllText(f)).ToArray() : new string[0]; }
-        }
-
-        public void Dispose()
-        {
-            _process.Kill();
-            _process.WaitForExit();
         }
     }
 }

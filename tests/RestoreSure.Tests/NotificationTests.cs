@@ -209,79 +209,85 @@ public class NotificationTests
             dir = dir.Parent;
         return Path.Combine(dir.FullName, relative);
     }
+}
 
-    // /usr/bin/python3 with args ({0} is a free port) and a folder, answering on 127.0.0.1:Port; Dispose ends it
-    class Python : IDisposable
+// /usr/bin/python3 with args ({0} is a free port) and a folder, answering on 127.0.0.1:Port; Dispose ends it
+class Python : IDisposable
+{
+    public readonly int Port;
+    readonly Process _process;
+
+    public Python(string folder, params string[] args)
     {
-        public readonly int Port;
-        readonly Process _process;
-
-        public Python(string folder, params string[] args)
+        TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        Port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        _process = Process.Start(new ProcessStartInfo("/usr/bin/python3", string.Join(" ",
+            args.Concat(new[] { folder }).Select(a => "\"" + string.Format(a, Port) + "\"")))
+            { UseShellExecute = false });
+        for (int i = 0; ; i++)
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            Port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            _process = Process.Start(new ProcessStartInfo("/usr/bin/python3", string.Join(" ",
-                args.Concat(new[] { folder }).Select(a => "\"" + string.Format(a, Port) + "\"")))
-                { UseShellExecute = false });
-            for (int i = 0; ; i++)
-            {
-                try { new TcpClient("127.0.0.1", Port).Close(); return; }
-                catch (SocketException) { if (i == 100) throw; Thread.Sleep(100); }
-            }
-        }
-
-        public void Dispose()
-        {
-            _process.Kill();
-            _process.WaitForExit();
+            try { new TcpClient("127.0.0.1", Port).Close(); return; }
+            catch (SocketException) { if (i == 100) throw; Thread.Sleep(100); }
         }
     }
 
-    // aiosmtpd set as the server's SMTP port, keeping each mail under <Folder>/mail/new; with auth it takes mail
-    // only after a login with the user name "mailuser" and the password "mail secret".
-    class MailSink : IDisposable
+    public void Dispose()
     {
-        const string AuthSink = "import sys, time; from aiosmtpd.controller import Controller; from aiosmtpd.handlers import Mailbox; "
-            + "from aiosmtpd.smtp import AuthResult; Controller(Mailbox(sys.argv[2]), hostname='127.0.0.1', port=int(sys.argv[1]), "
-            + "auth_required=True, auth_require_tls=False, authenticator=lambda s, se, e, m, d: "
-            + "AuthResult(success=(d.login, d.password) == (b'mailuser', b'mail secret'))).start(); time.sleep(3600)";
-        readonly Python _sink;
-        readonly string _dir;
+        _process.Kill();
+        _process.WaitForExit();
+    }
+}
 
-        public MailSink(ServerFixture server, bool auth)
-        {
-            _dir = Path.Combine(server.Folder, "mail", "new");
-            _sink = auth ? new Python(Path.Combine(server.Folder, "mail"), "-c", AuthSink, "{0}")
-                : new Python(Path.Combine(server.Folder, "mail"), "-m", "aiosmtpd", "-n", "-c", "aiosmtpd.handlers.Mailbox", "-l", "127.0.0.1:{0}");
-            using (RegistryKey rk = server.ServerKey)
-                rk.SetValue("SMTPServer_SMTPServerPort", _sink.Port);
-        }
+// aiosmtpd set as the server's SMTP port, keeping each mail under <Folder>/mail/new; with auth it takes mail
+// only after a login with the user name "mailuser" and the password "mail secret".
+class MailSink : IDisposable
+{
+    const string AuthSink = "import sys, time; from aiosmtpd.controller import Controller; from aiosmtpd.handlers import Mailbox; "
+        + "from aiosmtpd.smtp import AuthResult; Controller(Mailbox(sys.argv[2]), hostname='127.0.0.1', port=int(sys.argv[1]), "
+        + "auth_required=True, auth_require_tls=False, authenticator=lambda s, se, e, m, d: "
+        + "AuthResult(success=(d.login, d.password) == (b'mailuser', b'mail secret'))).start(); time.sleep(3600)";
+    readonly Python _sink;
+    readonly string _dir;
 
-        // Waits up to 15 s for count mails; each is { subject, body, headers }, in arrival order
-        public string[][] Wait(int count)
-        {
-            string[] files;
-            for (int i = 0; ; i++, Thread.Sleep(100))
-            {
-                files = Directory.Exists(_dir) ? Directory.GetFiles(_dir) : new string[0];
-                if (files.Length >= count || i == 150)
-                    break;
-            }
-            return files.OrderBy(f => int.Parse(Regex.Match(f, @"P\d+Q(\d+)\.").Groups[1].Value)).Select(f =>
-            {
-                string text = File.ReadAllText(f);
-                int split = text.IndexOf("\n\n");
-                string headers = text.Substring(0, split);
-                string subject = headers.Split('\n').First(l => l.StartsWith("Subject: ")).Substring(9);
-                return new[] { subject, text.Substring(split + 2).TrimEnd('\n'), headers };
-            }).ToArray();
-        }
+    public MailSink(ServerFixture server, bool auth)
+    {
+        _dir = Path.Combine(server.Folder, "mail", "new");
+        _sink = auth ? new Python(Path.Combine(server.Folder, "mail"), "-c", AuthSink, "{0}")
+            : new Python(Path.Combine(server.Folder, "mail"), "-m", "aiosmtpd", "-n", "-c", "aiosmtpd.handlers.Mailbox", "-l", "127.0.0.1:{0}");
+        using (RegistryKey rk = server.ServerKey)
+            rk.SetValue("SMTPServer_SMTPServerPort", _sink.Port);
+    }
 
-        public void Dispose()
+    // Waits up to 15 s for count mails; each is { subject, body, headers }, in arrival order
+    public string[][] Wait(int count)
+    {
+        string[] files;
+        for (int i = 0; ; i++, Thread.Sleep(100))
         {
-            _sink.Dispose();
+            files = Directory.Exists(_dir) ? Directory.GetFiles(_dir) : new string[0];
+            if (files.Length >= count || i == 150)
+                break;
         }
+        return files.OrderBy(f => int.Parse(Regex.Match(f, @"P\d+Q(\d+)\.").Groups[1].Value)).Select(f =>
+        {
+            string text = File.ReadAllText(f);
+            int split = text.IndexOf("\n\n");
+            string headers = text.Substring(0, split);
+            string subject = headers.Split('\n').First(l => l.StartsWith("Subject: ")).Substring(9);
+            return new[] { subject, text.Substring(split + 2).TrimEnd('\n'), headers };
+        }).ToArray();
+    }
+
+    // Each mail as it arrived, headers and body
+    public string[] Mails
+    {
+        get { return Directory.Exists(_dir) ? Directory.GetFiles(_dir).Select(File.ReadAllText).ToArray() : new string[0]; }
+    }
+
+    public void Dispose()
+    {
+        _sink.Dispose();
     }
 }
