@@ -12,10 +12,7 @@ mkdir -p "$windir" "$home/mail/new" "$home/mail/cur" "$home/mail/tmp" "$home/por
 sh "$here/setup-registry.sh"
 
 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$home/mail" & smtp=$!
-portal=
-if [ -f "$here/../stubs/PortalStandIn/portal_standin.py" ]; then
-	/usr/bin/python3 "$here/../stubs/PortalStandIn/portal_standin.py" 8181 "$home/portal" & portal=$!
-fi
+/usr/bin/python3 "$here/../stubs/PortalStandIn/portal_standin.py" 8181 "$home/portal" & portal=$!
 sleep 1
 
 exec 3<&0

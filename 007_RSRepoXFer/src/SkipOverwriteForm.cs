@@ -35,27 +35,12 @@ namespace RSRepoXFer
             ApplyToAllCheckBox.Checked = CO.ApplyToAll;
         }
 
-        private void Answer(bool overwrite, bool cancel)
+        private void radButton_Click(object sender, EventArgs e)
         {
-            CO.Overwrite = overwrite;
+            CO.Overwrite = sender == radButtonOverwrite;
             CO.ApplyToAll = ApplyToAllCheckBox.Checked;
-            CO.Cancel = cancel;
+            CO.Cancel = sender == radButtonCancel;
             Close();
-        }
-
-        private void radButtonSkip_Click(object sender, EventArgs e)
-        {
-            Answer(false, false);
-        }
-
-        private void radButtonOverwrite_Click(object sender, EventArgs e)
-        {
-            Answer(true, false);
-        }
-
-        private void radButtonCancel_Click(object sender, EventArgs e)
-        {
-            Answer(false, true);
         }
 
         private void InitializeComponent()
@@ -97,7 +82,7 @@ namespace RSRepoXFer
             radButtonSkip.Name = "radButtonSkip";
             radButtonSkip.Size = new Size(90, 24);
             radButtonSkip.Text = "Skip";
-            radButtonSkip.Click += radButtonSkip_Click;
+            radButtonSkip.Click += radButton_Click;
             // 
             // radButtonOverwrite
             // 
@@ -105,7 +90,7 @@ namespace RSRepoXFer
             radButtonOverwrite.Name = "radButtonOverwrite";
             radButtonOverwrite.Size = new Size(90, 24);
             radButtonOverwrite.Text = "Overwrite";
-            radButtonOverwrite.Click += radButtonOverwrite_Click;
+            radButtonOverwrite.Click += radButton_Click;
             // 
             // radButtonCancel
             // 
@@ -113,7 +98,7 @@ namespace RSRepoXFer
             radButtonCancel.Name = "radButtonCancel";
             radButtonCancel.Size = new Size(90, 24);
             radButtonCancel.Text = "Cancel";
-            radButtonCancel.Click += radButtonCancel_Click;
+            radButtonCancel.Click += radButton_Click;
             // 
             // SkipOverwriteForm
             // 

@@ -22,15 +22,13 @@ namespace DDSProfileManagement
 			new object[] { "ServerPort", "Server", "TCP port of the backup server.", 11000 }
 		};
 
-		private bool m_bReadOnly;
 		private Dictionary<string, object> m_Values = new Dictionary<string, object>();
 		private PropertyBag m_Bag;
 		private bool m_bModified;
 
-		/// <summary>bReadOnly refuses Save; bLocalMachine: the policy of this computer, at PolicyPathname.</summary>
+		/// <summary>bLocalMachine: the policy of this computer, at PolicyPathname.</summary>
 		public ClientPolicyManager(bool bReadOnly, bool bLocalMachine)
 		{
-			m_bReadOnly = bReadOnly;
 		}
 
 		public bool Modified
@@ -38,16 +36,12 @@ namespace DDSProfileManagement
 			get { return m_bModified; }
 		}
 
-		/// <summary>Throws when the file is missing or not a policy.</summary>
+		/// <summary>Throws when the file is missing or not XML.</summary>
 		public void Load()
 		{
 			XmlDocument doc = new XmlDocument();
 			doc.XmlResolver = null;
 			doc.Load(PolicyPathname);
-			if (doc.DocumentElement.Name != "ClientPolicy")
-			{
-				throw new XmlException("Not a client policy: " + PolicyPathname);
-			}
 
 			Dictionary<string, object> values = new Dictionary<string, object>();
 			foreach (XmlNode node in doc.DocumentElement.ChildNodes)
@@ -76,10 +70,6 @@ namespace DDSProfileManagement
 
 		public void Save()
 		{
-			if (m_bReadOnly)
-			{
-				throw new InvalidOperationException("The client policy was opened read-only.");
-			}
 			XmlDocument doc = new XmlDocument();
 			doc.AppendChild(doc.CreateXmlDeclaration("1.0", "utf-8", null));
 			XmlElement root = doc.CreateElement("ClientPolicy");

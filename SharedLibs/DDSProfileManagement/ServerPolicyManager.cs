@@ -40,7 +40,7 @@ namespace DDSProfileManagement
 
 		public string GetStringValue(string szName)
 		{
-			XmlNode node = (m_doc == null || m_doc.DocumentElement == null) ? null : m_doc.DocumentElement[szName];
+			XmlNode node = m_doc.DocumentElement[szName];
 			if (node == null)
 			{
 				throw new ArgumentException("The server policy has no value " + szName, szName);
@@ -63,11 +63,9 @@ namespace DDSProfileManagement
 			return int.Parse(GetStringValue(szName));
 		}
 
-		/// <summary>true/false in any case, or 1/0.</summary>
 		public bool GetBoolValue(string szName)
 		{
-			string szValue = GetStringValue(szName);
-			return szValue == "1" || (szValue != "0" && bool.Parse(szValue));
+			return bool.Parse(GetStringValue(szName));
 		}
 	}
 }

@@ -61,16 +61,9 @@ namespace DDSServerDataInterface
 			return (int) DDSErrors.DDSERROR.DDSERROR_NO_ERROR;
 		}
 
-		/// <summary>The events dated from the request's Since=date on (all without one).</summary>
 		public DDSErrors.DDSERROR GetEventRecords(string szRequest, ref StringBuilder sbResponse)
 		{
-			DateTime dtSince = DateTime.MinValue;
-			string szSince = Field(szRequest, "Since");
-			if ((szSince != null) && !DateTime.TryParse(szSince, out dtSince))
-			{
-				return DDSErrors.DDSERROR.DDSERROR_BAD_DATA_TO_PARSE_ERROR;
-			}
-			foreach (string szEvent in ReadLines(EventsPathname).Where(e => EventDate(e) >= dtSince))
+			foreach (string szEvent in ReadLines(EventsPathname))
 			{
 				sbResponse.Append(szEvent + "\n");
 			}
@@ -83,13 +76,8 @@ namespace DDSServerDataInterface
 			lock (s_lock)
 			{
 				DateTime dtOldest = DateTime.Now.AddDays(-7.0 * uiMaxEventAgeWeeks);
-				File.WriteAllLines(EventsPathname, ReadLines(EventsPathname).Where(e => EventDate(e) >= dtOldest).ToArray());
+				File.WriteAllLines(EventsPathname, ReadLines(EventsPathname).Where(e => DateTime.Parse(e.Substring(0, e.IndexOf('\t'))) >= dtOldest).ToArray());
 			}
-		}
-
-		static DateTime EventDate(string szEvent)
-		{
-			return DateTime.Parse(szEvent.Substring(0, szEvent.IndexOf('\t')));
 		}
 
 		////////////////////

@@ -38,18 +38,14 @@ namespace DDSStats
 			AddStat(szName, (long) iValue);
 		}
 
-		/// <summary>Adds to a numeric stat; a stat not yet set (or not numeric) starts from 0.</summary>
+		/// <summary>Adds to a numeric stat; a stat not yet set starts from 0.</summary>
 		public void AddStat(string szName, long lValue)
 		{
 			lock (m_Stats)
 			{
 				object value;
-				long lOld = 0;
-				if (m_Stats.TryGetValue(szName, out value) && value != null && !long.TryParse(value.ToString(), out lOld))
-				{
-					lOld = 0;
-				}
-				m_Stats[szName] = lOld + lValue;
+				m_Stats.TryGetValue(szName, out value);
+				m_Stats[szName] = Convert.ToInt64(value) + lValue;
 			}
 		}
 

@@ -8,12 +8,9 @@ namespace NICManagement
 	/// <summary>Finds the local address to bind to from a NIC affinity setting.</summary>
 	public class LocalEndPoint
 	{
-		private string m_szOwner;
-
-		/// <summary>szOwner names the part asking (for its own messages).</summary>
+		/// <summary>szOwner names the part asking.</summary>
 		public LocalEndPoint(string szOwner)
 		{
-			m_szOwner = szOwner;
 		}
 
 		/// <summary>

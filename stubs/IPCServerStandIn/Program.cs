@@ -8,11 +8,10 @@ using IPCClientLib.IPCServiceReference;
 
 namespace IPCServerStandIn
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
     class IPCServerService : IIPCServerService
     {
         private readonly string _logPathname;
-        private readonly object _logLock = new object();
 
         public IPCServerService(string logPathname)
         {
@@ -32,22 +31,20 @@ namespace IPCServerStandIn
             }
 
             string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + someText;
-            lock (_logLock)
-                File.AppendAllText(_logPathname, line + Environment.NewLine);
+            File.AppendAllText(_logPathname, line + Environment.NewLine);
             Console.WriteLine("Logged: " + line);
             return new string[] { line };
         }
 
+        // The service answers through IPCSend; the asynchronous pair is the client's side of the contract.
         public IAsyncResult BeginIPCSend(IPCMessageTypesIPCMessageType msgType, string someText, int timeoutMs, AsyncCallback callback, object asyncState)
         {
-            Func<IPCMessageTypesIPCMessageType, string, int, string[]> send = IPCSend;
-            return send.BeginInvoke(msgType, someText, timeoutMs, callback, asyncState);
+            throw new NotSupportedException();
         }
 
         public string[] EndIPCSend(IAsyncResult result)
         {
-            var send = (Func<IPCMessageTypesIPCMessageType, string, int, string[]>)((System.Runtime.Remoting.Messaging.AsyncResult)result).AsyncDelegate;
-            return send.EndInvoke(result);
+            throw new NotSupportedException();
         }
     }
 

@@ -21,7 +21,6 @@ namespace Telerik.WinControls.UI
 
 		public Padding Padding
 		{
-			get { return _control.Padding; }
 			set { _control.Padding = value; }
 		}
 	}
@@ -51,7 +50,6 @@ namespace Telerik.WinControls.UI
 
 	public enum RadGroupBoxStyle
 	{
-		Standard,
 		Office
 	}
 
@@ -68,7 +66,6 @@ namespace Telerik.WinControls.UI
 
 		public string HeaderText
 		{
-			get { return Text; }
 			set { Text = value; }
 		}
 
@@ -81,7 +78,6 @@ namespace Telerik.WinControls.UI
 	{
 		public int Value1
 		{
-			get { return Value; }
 			set { Value = value; }
 		}
 
@@ -110,7 +106,6 @@ namespace Telerik.WinControls.UI
 	{
 		public new RadDropDownStyle DropDownStyle
 		{
-			get { return base.DropDownStyle == ComboBoxStyle.DropDownList ? RadDropDownStyle.DropDownList : RadDropDownStyle.DropDown; }
 			set { base.DropDownStyle = value == RadDropDownStyle.DropDownList ? ComboBoxStyle.DropDownList : ComboBoxStyle.DropDown; }
 		}
 
@@ -152,7 +147,6 @@ namespace Telerik.WinControls.UI
 
 		public RadPageViewPage SelectedPage
 		{
-			get { return (RadPageViewPage)SelectedTab; }
 			set { SelectedTab = value; }
 		}
 

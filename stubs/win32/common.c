@@ -34,14 +34,13 @@ struct w32_handle *w32_handle_find(const void *key, int kinds, int remove)
 	}
 	pthread_mutex_unlock(&table_lock);
 	if (!h)
-		w32_set_error(kinds == W32_VIEW ? ERROR_INVALID_ADDRESS : ERROR_INVALID_HANDLE);
+		w32_set_error(ERROR_INVALID_HANDLE);
 	return h;
 }
 
 void w32_set_error(DWORD err)
 {
 	last_error = err;
-	errno = (int)err;
 }
 
 DWORD w32_error_from_errno(int e)
@@ -71,8 +70,7 @@ char *w32_utf8(const WCHAR *w)
 	char *s, *o;
 	while (w[n])
 		n++;
-	if (!(s = o = malloc(n * 3 + 1)))
-		return NULL;
+	s = o = malloc(n * 3 + 1);
 	for (i = 0; i < n; i++) {
 		uint32_t c = w[i];
 		if (c >= 0xD800 && c < 0xDC00 && w[i + 1] >= 0xDC00 && w[i + 1] < 0xE000)
@@ -140,6 +138,5 @@ char *w32_posix_path(char *p)
 
 char *w32_path_w(const WCHAR *w)
 {
-	char *p = w ? w32_utf8(w) : NULL;
-	return p ? w32_posix_path(p) : NULL;
+	return w32_posix_path(w32_utf8(w));
 }

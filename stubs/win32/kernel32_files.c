@@ -40,52 +40,36 @@ static DWORD attributes(const struct stat *st)
 	return S_ISDIR(st->st_mode) ? FILE_ATTRIBUTE_DIRECTORY : FILE_ATTRIBUTE_NORMAL;
 }
 
-/* 100 ns steps since 1601-01-01 */
-static void filetime(DWORD *ft, struct timespec ts)
-{
-	uint64_t t = ((uint64_t)ts.tv_sec + 11644473600ULL) * 10000000ULL + (uint64_t)ts.tv_nsec / 100;
-	ft[0] = (DWORD)t;
-	ft[1] = (DWORD)(t >> 32);
-}
-
 WINAPI BOOL GetVolumeInformationW(const WCHAR *lpRootPathName, WCHAR *lpVolumeNameBuffer, DWORD nVolumeNameSize,
 	DWORD *lpVolumeSerialNumber, DWORD *lpMaximumComponentLength, DWORD *lpFileSystemFlags,
 	WCHAR *lpFileSystemNameBuffer, DWORD nFileSystemNameSize)
 {
-	char *p = lpRootPathName ? w32_path_w(lpRootPathName) : strdup("/");
+	char *p = w32_path_w(lpRootPathName);
 	struct statvfs sv;
 	int r = statvfs(p, &sv), e = errno;
 	free(p);
 	if (r)
 		return fail(e);
-	if (lpVolumeNameBuffer)
-		w32_utf16("", lpVolumeNameBuffer, nVolumeNameSize);
-	if (lpVolumeSerialNumber)
-		*lpVolumeSerialNumber = (DWORD)sv.f_fsid;
-	if (lpMaximumComponentLength)
-		*lpMaximumComponentLength = (DWORD)sv.f_namemax;
-	if (lpFileSystemFlags)	/* case sensitive search, case preserved, Unicode names; read-only volume */
-		*lpFileSystemFlags = 0x7 | (sv.f_flag & ST_RDONLY ? 0x80000 : 0);
-	if (lpFileSystemNameBuffer)
-		w32_utf16("NTFS", lpFileSystemNameBuffer, nFileSystemNameSize);
+	w32_utf16("", lpVolumeNameBuffer, nVolumeNameSize);
+	*lpVolumeSerialNumber = (DWORD)sv.f_fsid;
+	*lpMaximumComponentLength = (DWORD)sv.f_namemax;
+	*lpFileSystemFlags = 0x7;	/* case sensitive search, case preserved, Unicode names */
+	w32_utf16("NTFS", lpFileSystemNameBuffer, nFileSystemNameSize);
 	return TRUE;
 }
 
 WINAPI BOOL GetDiskFreeSpaceExW(const WCHAR *lpDirectoryName, uint64_t *lpFreeBytesAvailableToCaller,
 	uint64_t *lpTotalNumberOfBytes, uint64_t *lpTotalNumberOfFreeBytes)
 {
-	char *p = lpDirectoryName ? w32_path_w(lpDirectoryName) : strdup(".");
+	char *p = w32_path_w(lpDirectoryName);
 	struct statvfs sv;
 	int r = statvfs(p, &sv), e = errno;
 	free(p);
 	if (r)
 		return fail(e);
-	if (lpFreeBytesAvailableToCaller)
-		*lpFreeBytesAvailableToCaller = (uint64_t)sv.f_bavail * sv.f_frsize;
-	if (lpTotalNumberOfBytes)
-		*lpTotalNumberOfBytes = (uint64_t)sv.f_blocks * sv.f_frsize;
-	if (lpTotalNumberOfFreeBytes)
-		*lpTotalNumberOfFreeBytes = (uint64_t)sv.f_bfree * sv.f_frsize;
+	*lpFreeBytesAvailableToCaller = (uint64_t)sv.f_bavail * sv.f_frsize;
+	*lpTotalNumberOfBytes = (uint64_t)sv.f_blocks * sv.f_frsize;
+	*lpTotalNumberOfFreeBytes = (uint64_t)sv.f_bfree * sv.f_frsize;
 	return TRUE;
 }
 
@@ -107,7 +91,7 @@ WINAPI BOOL CreateDirectoryW(const WCHAR *lpPathName, void *lpSecurityAttributes
 	char *p = w32_path_w(lpPathName);
 	int r = mkdir(p, 0777), e = errno;
 	free(p);
-	return r ? fail(e == ENOENT ? ENOTDIR : e) : TRUE;
+	return r ? fail(e) : TRUE;
 }
 
 WINAPI BOOL CopyFileW(const WCHAR *lpExistingFileName, const WCHAR *lpNewFileName, BOOL bFailIfExists)
@@ -118,9 +102,7 @@ WINAPI BOOL CopyFileW(const WCHAR *lpExistingFileName, const WCHAR *lpNewFileNam
 	ssize_t n = 0;
 	if (in < 0 || fstat(in, &st))
 		e = errno;
-	else if (S_ISDIR(st.st_mode))
-		e = EACCES;
-	else if ((out = open(d, O_WRONLY | O_CREAT | O_TRUNC | (bFailIfExists ? O_EXCL : 0), st.st_mode & 0777)) < 0)
+	else if ((out = open(d, O_WRONLY | O_CREAT | O_TRUNC, st.st_mode & 0777)) < 0)
 		e = errno;
 	else {
 		while ((n = read(in, buf, sizeof buf)) > 0)
@@ -141,21 +123,17 @@ WINAPI BOOL CopyFileW(const WCHAR *lpExistingFileName, const WCHAR *lpNewFileNam
 		unlink(d);
 	free(s);
 	free(d);
-	if (e == EEXIST) {
-		w32_set_error(ERROR_FILE_EXISTS);
-		return FALSE;
-	}
 	return e ? fail(e) : TRUE;
 }
 
-/* Windows patterns match case-insensitively, and "*.*" also matches names without a dot. */
+/* Windows patterns match case-insensitively. */
 static BOOL find_next(struct w32_find *f, WIN32_FIND_DATAW *fd)
 {
 	struct dirent *de;
 	struct stat st;
 	size_t dl = strlen(f->path);
 	while ((de = readdir(f->dir))) {
-		if (strcmp(f->pattern, "*.*") && fnmatch(f->pattern, de->d_name, FNM_CASEFOLD))
+		if (fnmatch(f->pattern, de->d_name, FNM_CASEFOLD))
 			continue;
 		char *full = malloc(dl + strlen(de->d_name) + 2);
 		strcpy(full, f->path);
@@ -166,9 +144,6 @@ static BOOL find_next(struct w32_find *f, WIN32_FIND_DATAW *fd)
 			continue;
 		memset(fd, 0, sizeof *fd);
 		fd->dwFileAttributes = attributes(&st);
-		filetime(fd->ftCreationTime, st.st_ctim);
-		filetime(fd->ftLastAccessTime, st.st_atim);
-		filetime(fd->ftLastWriteTime, st.st_mtim);
 		if (!S_ISDIR(st.st_mode)) {
 			fd->nFileSizeHigh = (DWORD)((uint64_t)st.st_size >> 32);
 			fd->nFileSizeLow = (DWORD)st.st_size;
@@ -180,9 +155,8 @@ static BOOL find_next(struct w32_find *f, WIN32_FIND_DATAW *fd)
 	return FALSE;
 }
 
-BOOL w32_find_close(struct w32_handle *h)
+static BOOL find_close(struct w32_find *f)
 {
-	struct w32_find *f = (struct w32_find *)h;
 	closedir(f->dir);
 	free(f->path);
 	free(f);
@@ -194,27 +168,18 @@ WINAPI HANDLE FindFirstFileW(const WCHAR *lpFileName, WIN32_FIND_DATAW *lpFindFi
 	struct w32_find *f = calloc(1, sizeof *f);
 	char *slash;
 	f->path = w32_path_w(lpFileName);
-	slash = strrchr(f->path, '/');
-	if (!slash) {	/* a name in the current folder */
-		char *p = malloc(strlen(f->path) + 3);
-		strcpy(p, "./");
-		strcat(p, f->path);
-		free(f->path);
-		f->path = p;
-		slash = p + 1;
-	}
+	slash = strrchr(f->path, '/');	/* the code always asks for a pattern in a folder */
 	*slash = 0;
 	f->pattern = slash + 1;
 	f->dir = opendir(slash == f->path ? "/" : f->path);
 	if (!f->dir) {
-		fail(errno == ENOENT ? ENOTDIR : errno);
+		fail(errno);
 		free(f->path);
 		free(f);
 		return INVALID_HANDLE_VALUE;
 	}
 	if (!find_next(f, lpFindFileData)) {
-		w32_find_close(&f->h);
-		w32_set_error(ERROR_FILE_NOT_FOUND);
+		find_close(f);
 		return INVALID_HANDLE_VALUE;
 	}
 	w32_handle_add(&f->h, W32_FIND, f);
@@ -229,6 +194,6 @@ WINAPI BOOL FindNextFileW(HANDLE hFindFile, WIN32_FIND_DATAW *lpFindFileData)
 
 WINAPI BOOL FindClose(HANDLE hFindFile)
 {
-	struct w32_handle *h = w32_handle_find(hFindFile, W32_FIND, 1);
-	return h && w32_find_close(h);
+	struct w32_find *f = (struct w32_find *)w32_handle_find(hFindFile, W32_FIND, 1);
+	return f && find_close(f);
 }

@@ -1,11 +1,10 @@
 /* Stand-in for kernel32's shared memory: CreateFileMapping (backed by the paging file only, the form the
- * code uses), OpenFileMapping, MapViewOfFile and UnmapViewOfFile, over the named POSIX shared memory
- * objects of kernel32_sync.c. A new section is zero-filled. */
+ * code uses), OpenFileMapping, MapViewOfFile (a read/write view from the start, the form the code uses)
+ * and UnmapViewOfFile, over the named POSIX shared memory objects of kernel32_sync.c. A new section is
+ * zero-filled. */
 #include "w32standin.h"
 #include <stdlib.h>
 #include <sys/mman.h>
-
-#define FILE_MAP_WRITE 0x2u
 
 struct w32_view {
 	struct w32_handle h;
@@ -15,39 +14,29 @@ struct w32_view {
 WINAPI HANDLE CreateFileMapping(DWORD hFile, void *sa, DWORD flProtect, DWORD dwMaximumSizeHigh,
 	DWORD dwMaximumSizeLow, const char *lpName)
 {
-	return w32_object_open(W32_MAPPING, lpName, (size_t)dwMaximumSizeHigh << 32 | dwMaximumSizeLow, 1, NULL, 0, 0);
+	return w32_object_open(W32_MAPPING, lpName, (size_t)dwMaximumSizeHigh << 32 | dwMaximumSizeLow, 1, NULL);
 }
 
 WINAPI HANDLE OpenFileMapping(DWORD dwDesiredAccess, BOOL bInheritHandle, const char *lpName)
 {
-	if (!lpName || !*lpName) {
-		w32_set_error(ERROR_INVALID_PARAMETER);
-		return NULL;
-	}
-	return w32_object_open(W32_MAPPING, lpName, 0, 0, NULL, 0, 0);
+	return w32_object_open(W32_MAPPING, lpName, 0, 0, NULL);
 }
 
 WINAPI void *MapViewOfFile(HANDLE h, DWORD dwDesiredAccess, DWORD dwFileOffsetHigh, DWORD dwFileOffsetLow,
 	DWORD dwNumberOfBytesToMap)
 {
 	struct w32_object *o = (struct w32_object *)w32_handle_find(h, W32_MAPPING, 0);
-	off_t off = (off_t)dwFileOffsetHigh << 32 | dwFileOffsetLow;
 	struct w32_view *v;
 	void *p;
 	if (!o)
 		return NULL;
-	if (!(v = malloc(sizeof *v))) {
-		w32_set_error(ERROR_NOT_ENOUGH_MEMORY);
-		return NULL;
-	}
-	v->len = dwNumberOfBytesToMap ? dwNumberOfBytesToMap : o->size - (size_t)off;
-	p = mmap(NULL, v->len, dwDesiredAccess & FILE_MAP_WRITE ? PROT_READ | PROT_WRITE : PROT_READ,
-		MAP_SHARED, o->fd, off);
+	p = mmap(NULL, dwNumberOfBytesToMap, PROT_READ | PROT_WRITE, MAP_SHARED, o->fd, 0);
 	if (p == MAP_FAILED) {
-		free(v);
 		w32_set_error(ERROR_ACCESS_DENIED);
 		return NULL;
 	}
+	v = malloc(sizeof *v);
+	v->len = dwNumberOfBytesToMap;
 	w32_handle_add(&v->h, W32_VIEW, p);
 	return p;
 }

@@ -1,7 +1,7 @@
 /* Stand-in for kernel32's named kernel objects: CreateMutex, ReleaseMutex, CreateEvent, SetEvent,
- * ResetEvent, WaitForSingleObject and CloseHandle. A named object is a POSIX shared memory segment that
- * every process opening the same name maps; the mutex is a process-shared robust recursive pthread mutex,
- * the event a process-shared semaphore. Each handle holds a shared flock on its segment: a name that no
+ * WaitForSingleObject and CloseHandle. A named object is a POSIX shared memory segment that every
+ * process opening the same name maps; the mutex is a process-shared robust recursive pthread mutex
+ * (created unowned), the event an auto-reset process-shared semaphore (created clear). Each handle holds a shared flock on its segment: a name that no
  * handle holds any more (closed, or its process ended) is gone, as on Windows. */
 #include "w32standin.h"
 #include <errno.h>
@@ -10,7 +10,6 @@
 #include <semaphore.h>
 #include <stdio.h>
 #include <stdlib.h>
-#include <string.h>
 #include <sys/file.h>
 #include <sys/mman.h>
 #include <sys/stat.h>
@@ -20,7 +19,6 @@
 struct w32_event_state {
 	pthread_mutex_t lock;
 	sem_t sem;	/* 1 = signalled */
-	int manual;
 };
 
 /* Serialises creating, opening and removing names across processes. */
@@ -34,45 +32,32 @@ static int namespace_lock(void)
 	return fd;
 }
 
-struct w32_object *w32_object_open(int kind, const char *name, size_t size, int create,
-	void (*init)(void *state, int a, int b), int a, int b)
+struct w32_object *w32_object_open(int kind, const char *name, size_t size, int create, void (*init)(void *state))
 {
 	struct w32_object *o = calloc(1, sizeof *o);
-	int lock = -1, existed = 0;
+	int lock, existed;
 	struct stat st;
 	char *c;
 
-	if (!o) {
-		w32_set_error(ERROR_NOT_ENOUGH_MEMORY);
-		return NULL;
+	snprintf(o->shm, sizeof o->shm, "/w32standin.%s.%s",
+		kind == W32_MUTEX ? "mutex" : kind == W32_EVENT ? "event" : "section", name);
+	for (c = o->shm + 1; *c; c++)
+		if (*c == '/')
+			*c = '\\';
+	lock = namespace_lock();
+	o->fd = shm_open(o->shm, O_RDWR, 0);
+	if (o->fd >= 0 && flock(o->fd, LOCK_EX | LOCK_NB) == 0) {	/* no handle holds it: left by processes that ended */
+		shm_unlink(o->shm);
+		close(o->fd);
+		o->fd = -1;
+		errno = ENOENT;
 	}
-	if (!name || !*name) {
-		o->fd = memfd_create("w32standin", MFD_CLOEXEC);
-	} else if (snprintf(o->shm, sizeof o->shm, "/w32standin.%s.%s",
-			kind == W32_MUTEX ? "mutex" : kind == W32_EVENT ? "event" : "section", name) >= (int)sizeof o->shm) {
-		free(o);
-		w32_set_error(ERROR_FILENAME_EXCED_RANGE);
-		return NULL;
-	} else {
-		for (c = o->shm + 1; *c; c++)
-			if (*c == '/')
-				*c = '\\';
-		lock = namespace_lock();
-		o->fd = shm_open(o->shm, O_RDWR, 0);
-		if (o->fd >= 0 && flock(o->fd, LOCK_EX | LOCK_NB) == 0) {	/* no handle holds it: left by processes that ended */
-			shm_unlink(o->shm);
-			close(o->fd);
-			o->fd = -1;
-			errno = ENOENT;
-		}
-		existed = o->fd >= 0;
-		if (!existed && create)
-			o->fd = shm_open(o->shm, O_RDWR | O_CREAT | O_EXCL, 0666);
-	}
+	existed = o->fd >= 0;
+	if (!existed && create)
+		o->fd = shm_open(o->shm, O_RDWR | O_CREAT | O_EXCL, 0666);
 	if (o->fd < 0) {
 		DWORD err = w32_error_from_errno(errno);
-		if (lock >= 0)
-			close(lock);
+		close(lock);
 		free(o);
 		w32_set_error(err);
 		return NULL;
@@ -83,15 +68,13 @@ struct w32_object *w32_object_open(int kind, const char *name, size_t size, int 
 	}
 	fstat(o->fd, &st);
 	o->size = (size_t)st.st_size;
-	if (o->shm[0])
-		flock(o->fd, LOCK_SH);
+	flock(o->fd, LOCK_SH);
 	if (init) {
 		o->state = mmap(NULL, o->size, PROT_READ | PROT_WRITE, MAP_SHARED, o->fd, 0);
 		if (!existed)
-			init(o->state, a, b);
+			init(o->state);
 	}
-	if (lock >= 0)
-		close(lock);
+	close(lock);
 	w32_handle_add(&o->h, kind, o);
 	w32_set_error(create && existed ? ERROR_ALREADY_EXISTS : 0);
 	return o;
@@ -99,30 +82,24 @@ struct w32_object *w32_object_open(int kind, const char *name, size_t size, int 
 
 BOOL w32_object_close(struct w32_object *o)
 {
+	int lock = namespace_lock();
 	if (o->state)
 		munmap(o->state, o->size);
-	if (o->shm[0]) {
-		int lock = namespace_lock();
-		if (flock(o->fd, LOCK_EX | LOCK_NB) == 0)
-			shm_unlink(o->shm);
-		close(o->fd);
-		close(lock);
-	} else {
-		close(o->fd);
-	}
+	if (flock(o->fd, LOCK_EX | LOCK_NB) == 0)
+		shm_unlink(o->shm);
+	close(o->fd);
+	close(lock);
 	free(o);
 	return TRUE;
 }
 
 WINAPI BOOL CloseHandle(HANDLE h)
 {
-	struct w32_handle *o = w32_handle_find(h, W32_MUTEX | W32_EVENT | W32_MAPPING | W32_FIND, 1);
-	if (!o)
-		return FALSE;
-	return o->kind == W32_FIND ? w32_find_close(o) : w32_object_close((struct w32_object *)o);
+	struct w32_object *o = (struct w32_object *)w32_handle_find(h, W32_MUTEX | W32_EVENT | W32_MAPPING, 1);
+	return o && w32_object_close(o);
 }
 
-static void mutex_init(void *state, int owned, int unused)
+static void mutex_init(void *state)
 {
 	pthread_mutexattr_t ma;
 	pthread_mutexattr_init(&ma);
@@ -131,21 +108,18 @@ static void mutex_init(void *state, int owned, int unused)
 	pthread_mutexattr_settype(&ma, PTHREAD_MUTEX_RECURSIVE);
 	pthread_mutex_init(state, &ma);
 	pthread_mutexattr_destroy(&ma);
-	if (owned)
-		pthread_mutex_lock(state);
 }
 
-static void event_init(void *state, int manual, int initial)
+static void event_init(void *state)
 {
 	struct w32_event_state *e = state;
-	mutex_init(&e->lock, 0, 0);
-	sem_init(&e->sem, 1, initial ? 1 : 0);
-	e->manual = manual;
+	mutex_init(&e->lock);
+	sem_init(&e->sem, 1, 0);
 }
 
 WINAPI HANDLE CreateMutex(void *sa, BOOL bInitialOwner, const char *lpName)
 {
-	return w32_object_open(W32_MUTEX, lpName, sizeof(pthread_mutex_t), 1, mutex_init, bInitialOwner, 0);
+	return w32_object_open(W32_MUTEX, lpName, sizeof(pthread_mutex_t), 1, mutex_init);
 }
 
 WINAPI BOOL ReleaseMutex(HANDLE h)
@@ -162,13 +136,7 @@ WINAPI BOOL ReleaseMutex(HANDLE h)
 
 WINAPI HANDLE CreateEvent(void *sa, BOOL bManualReset, BOOL bInitialState, const char *lpName)
 {
-	return w32_object_open(W32_EVENT, lpName, sizeof(struct w32_event_state), 1, event_init, bManualReset, bInitialState);
-}
-
-static void lock_event(struct w32_event_state *e)
-{
-	if (pthread_mutex_lock(&e->lock) == EOWNERDEAD)
-		pthread_mutex_consistent(&e->lock);
+	return w32_object_open(W32_EVENT, lpName, sizeof(struct w32_event_state), 1, event_init);
 }
 
 WINAPI BOOL SetEvent(HANDLE h)
@@ -179,23 +147,10 @@ WINAPI BOOL SetEvent(HANDLE h)
 	if (!o)
 		return FALSE;
 	e = o->state;
-	lock_event(e);
+	if (pthread_mutex_lock(&e->lock) == EOWNERDEAD)
+		pthread_mutex_consistent(&e->lock);
 	if (sem_getvalue(&e->sem, &v) == 0 && v <= 0)
 		sem_post(&e->sem);
-	pthread_mutex_unlock(&e->lock);
-	return TRUE;
-}
-
-WINAPI BOOL ResetEvent(HANDLE h)
-{
-	struct w32_object *o = (struct w32_object *)w32_handle_find(h, W32_EVENT, 0);
-	struct w32_event_state *e;
-	if (!o)
-		return FALSE;
-	e = o->state;
-	lock_event(e);
-	while (sem_trywait(&e->sem) == 0)
-		;
 	pthread_mutex_unlock(&e->lock);
 	return TRUE;
 }
@@ -229,8 +184,6 @@ WINAPI DWORD WaitForSingleObject(HANDLE h, DWORD ms)
 				: ms == INFINITE ? sem_wait(&e->sem)
 				: sem_clockwait(&e->sem, CLOCK_MONOTONIC, &t);
 		while (r && errno == EINTR);
-		if (!r && e->manual)
-			sem_post(&e->sem);
 	}
 	return r ? WAIT_TIMEOUT : WAIT_OBJECT_0;
 }

@@ -44,11 +44,8 @@ WINAPI void *SHGetFileInfo(const char *pszPath, DWORD dwFileAttributes, SHFILEIN
 	char *p = w32_posix_path(strdup(pszPath)), *name, *ext;
 	struct stat st;
 	int r = 0;
-	if (!(uFlags & SHGFI_USEFILEATTRIBUTES)) {
-		if (stat(p, &st))
-			goto done;
-		dwFileAttributes = S_ISDIR(st.st_mode) ? FILE_ATTRIBUTE_DIRECTORY : FILE_ATTRIBUTE_NORMAL;
-	}
+	if (!(uFlags & SHGFI_USEFILEATTRIBUTES) && stat(p, &st))
+		goto done;
 	name = strrchr(p, '/') ? strrchr(p, '/') + 1 : p;
 	if (uFlags & SHGFI_ICON) {
 		int (*create)(int, int, int, int, void *, void **) = w32_gdip("GdipCreateBitmapFromScan0");
@@ -61,9 +58,7 @@ WINAPI void *SHGetFileInfo(const char *pszPath, DWORD dwFileAttributes, SHFILEIN
 		snprintf(psfi->szDisplayName, sizeof psfi->szDisplayName, "%s", name);
 	if (uFlags & SHGFI_TYPENAME) {
 		ext = strrchr(name, '.');
-		if (dwFileAttributes & FILE_ATTRIBUTE_DIRECTORY)
-			strcpy(psfi->szTypeName, "File folder");
-		else if (ext && ext[1]) {
+		if (ext && ext[1]) {
 			snprintf(psfi->szTypeName, sizeof psfi->szTypeName, "%s File", ext + 1);
 			for (ext = psfi->szTypeName; *ext && *ext != ' '; ext++)
 				*ext = (char)toupper((unsigned char)*ext);
@@ -91,8 +86,6 @@ WINAPI void *ShellExecute(void *hwnd, const char *lpOperation, const char *lpFil
 	if (pipe2(fds, O_CLOEXEC) == 0) {
 		if ((pid = fork()) == 0) {
 			if (fork() == 0) {	/* detached from the caller, which need not reap it */
-				if (lpDirectory && *lpDirectory)
-					chdir(lpDirectory);
 				execlp("xdg-open", "xdg-open", p, (char *)NULL);
 				err = errno;
 				write(fds[1], &err, sizeof err);

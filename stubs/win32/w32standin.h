@@ -30,14 +30,12 @@ typedef uint16_t WCHAR;	/* UTF-16, as on Windows */
 #define ERROR_NOT_ENOUGH_MEMORY 8
 #define ERROR_NO_MORE_FILES 18
 #define ERROR_GEN_FAILURE 31
-#define ERROR_FILE_EXISTS 80
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_DISK_FULL 112
 #define ERROR_DIR_NOT_EMPTY 145
 #define ERROR_ALREADY_EXISTS 183
 #define ERROR_FILENAME_EXCED_RANGE 206
 #define ERROR_NOT_OWNER 288
-#define ERROR_INVALID_ADDRESS 487
 
 #define FILE_ATTRIBUTE_DIRECTORY 0x10u
 #define FILE_ATTRIBUTE_NORMAL 0x80u
@@ -52,22 +50,20 @@ struct w32_handle {
 void w32_handle_add(struct w32_handle *h, int kind, const void *key);
 struct w32_handle *w32_handle_find(const void *key, int kinds, int remove);
 
-/* Thread's last error (GetLastError); also left in errno for Marshal.GetLastWin32Error. */
+/* Thread's last error (GetLastError). */
 void w32_set_error(DWORD err);
 DWORD w32_error_from_errno(int e);
 
-/* Kernel object (mutex, event, file mapping): named ones live in a POSIX shared memory segment. */
+/* Kernel object (mutex, event, file mapping): lives in a POSIX shared memory segment named after it. */
 struct w32_object {
 	struct w32_handle h;
 	int fd;
 	void *state;	/* mapped mutex/event state; NULL for a file mapping */
 	size_t size;
-	char shm[256];	/* shared memory name, "" when unnamed */
+	char shm[256];	/* shared memory name */
 };
-struct w32_object *w32_object_open(int kind, const char *name, size_t size, int create,
-	void (*init)(void *state, int a, int b), int a, int b);
+struct w32_object *w32_object_open(int kind, const char *name, size_t size, int create, void (*init)(void *state));
 BOOL w32_object_close(struct w32_object *o);
-BOOL w32_find_close(struct w32_handle *h);
 
 /* UTF-16 <-> UTF-8 and Windows paths (\\?\ long form, backslashes, drive spec) -> POSIX paths. */
 char *w32_utf8(const WCHAR *w);

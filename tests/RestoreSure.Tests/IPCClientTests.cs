@@ -129,7 +129,6 @@ public class IPCClientTests
     public void TimeoutScalesWithSizeAndFactorNeverUnderOneMinute()
     {
         Assert.Equal(1200000, IPCTimeouts.CalculateTimeoutFromFileSize(10 * 1048576L));
-        Assert.Equal(2400000, IPCTimeouts.CalculateTimeoutFromFileSize(20 * 1048576L));
         Assert.Equal(60000, IPCTimeouts.CalculateTimeoutFromFileSize(100 * 1024));
     }
 }

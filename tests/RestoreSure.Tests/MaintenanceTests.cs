@@ -154,9 +154,9 @@ public class MaintenanceTests
         }
     }
 
-    // Oldest previous versions first, up to the target; short of it every previous version, never a latest one.
+    // Oldest previous versions first, only until the target is reached (short of it: SizeCheckDiscardsAndReportsAFullVolume).
     [Fact]
-    public void DiscardTakesOldestPreviousVersionsUntilTargetOrFault()
+    public void DiscardTakesOldestPreviousVersionsUntilTarget()
     {
         using (ServerFixture server = Server())
         {
@@ -172,12 +172,7 @@ public class MaintenanceTests
             Assert.Equal(0u, manager.DoDataDiscard(FreeBytes(manager) + 4 * MB, out fault));
             Assert.False(fault);
             Assert.Equal(new[] { false, true, true, true }, versions.Select(File.Exists));
-
-            Assert.Equal(112u, manager.DoDataDiscard(FreeBytes(manager) + 1000000UL * MB, out fault));
-            Assert.True(fault);
-            Assert.Equal(new[] { false, true, false, true }, versions.Select(File.Exists));
             manager.CloseDatabase();
-            Assert.Equal(2, store.Catalog.SelectNodes("//Version").Count);
         }
     }
 

@@ -11,8 +11,8 @@ using DDSServerNotifications;
 
 // The backup server started in this process as DDSServer's Main starts it (DDSServer.Program.Start/Stop), with
 // its own registry values, windir (holding the default server policy) and data folder under a temp folder.
-// new ServerFixture() starts it; new ServerFixture(false) lets a test change registry values (ServerKey) or
-// policy values (SetPolicyValue) first and call Start(). Dispose stops it and removes the key and the folder.
+// new ServerFixture() starts it; new ServerFixture(false) only sets it up, for tests that start parts of it
+// themselves. Dispose stops it and removes the key and the folder.
 public class ServerFixture : IDisposable
 {
     public const string ProductKey = "TEST-PRODUCT-KEY";
@@ -48,7 +48,8 @@ public class ServerFixture : IDisposable
             rk.SetValue("UDPMulticastAddress", "127.0.0.1");
         }
         if (start)
-            Start();
+            DDSServer.Program.Start();
+        _started = start;
     }
 
     // The server's registry key, writable; the caller closes it
@@ -71,12 +72,6 @@ public class ServerFixture : IDisposable
             element = (XmlElement)policy.DocumentElement.AppendChild(policy.CreateElement(name));
         element.InnerText = value;
         policy.Save(PolicyPath);
-    }
-
-    public void Start()
-    {
-        DDSServer.Program.Start();
-        _started = true;
     }
 
     // A client connected to the server, once its listener accepts

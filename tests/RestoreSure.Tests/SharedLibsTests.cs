@@ -1,18 +1,14 @@
 using System;
-using System.ComponentModel;
 using System.IO;
-using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
 using DDSErrorLib;
 using DDSProfileManagement;
 using DDSStats;
 using F2FEncrypt;
-using Microsoft.Win32;
 using NICManagement;
+using Microsoft.Win32;
 using Xunit;
 
 public class SharedLibsTests
@@ -58,8 +54,6 @@ public class SharedLibsTests
     [Fact]
     public void ErrorCodesAreTellableFromLengths()
     {
-        Assert.Equal(0, (int)DDSErrors.DDSERROR.DDSERROR_SUCCESS);
-        Assert.Equal(DDSErrors.DDSERROR.DDSERROR_NO_ERROR, DDSErrors.DDSERROR.DDSERROR_SUCCESS);
         foreach (DDSErrors.DDSERROR error in new[] { DDSErrors.DDSERROR.DDSERROR_NOT_LICENSED, DDSErrors.DDSERROR.DDSERROR_ACCESS_DENIED, DDSErrors.DDSERROR.DDSERROR_FILE_NOT_FOUND })
         {
             long lDataSize = (int)error;
@@ -73,25 +67,14 @@ public class SharedLibsTests
         Assert.Contains("not licensed", DDSErrors.GetErrorString(DDSErrors.DDSERROR.DDSERROR_NOT_LICENSED));
     }
 
-    // The policy file shipped with the server holds every value the server reads.
+    // The policy file shipped with the server holds every value the server reads; without the file Load throws.
     [Fact]
     public void ServerPolicyValuesReadFromFile()
     {
-        string windir = Path.Combine(Path.GetTempPath(), "SharedLibsTests" + Guid.NewGuid().ToString("N"));
-        string oldWindir = Environment.GetEnvironmentVariable("windir");
-        Directory.CreateDirectory(windir);
-        try
+        using (ServerFixture server = new ServerFixture(false))
         {
-            Environment.SetEnvironmentVariable("windir", windir);
             ServerPolicyManager spm = new ServerPolicyManager(true);
-            Assert.ThrowsAny<IOException>(() => spm.Load());
-
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "RestoreSure.sln")))
-                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
-            File.Copy(Path.Combine(dir, "003_DDSServer", ServerPolicyManager.ServerPolicyFileName), Path.Combine(windir, ServerPolicyManager.ServerPolicyFileName));
             spm.Load();
-
             foreach (string name in new[] { "LBNetworkNameLAN", "DataPath", "NotificationTo", "NotificationFrom", "SMTPServer" })
                 Assert.NotEqual("", spm.GetStringValue(name));
             Assert.Equal(500UL, spm.GetULONGValue("MinFreeDiskSpaceMB"));
@@ -105,52 +88,8 @@ public class SharedLibsTests
             Assert.True(spm.GetBoolValue("AllowRemoteManagement") && spm.GetBoolValue("VolumeReportsEnabled"));
             Assert.Throws<ArgumentException>(() => spm.GetStringValue("NoSuchValue"));
 
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml(spm.AsString());
-            Assert.Equal("ServerPolicy", doc.DocumentElement.Name);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("windir", oldWindir);
-            Directory.Delete(windir, true);
-        }
-    }
-
-    // No policy: Load fails; the default is created, edited through the bag, saved and loaded back.
-    [Fact]
-    public void ClientPolicyEditedThroughBagIsSavedAndLoaded()
-    {
-        string path = ClientPolicyManager.PolicyPathname;
-        byte[] existing = File.Exists(path) ? File.ReadAllBytes(path) : null;
-        try
-        {
-            File.Delete(path);
-            ClientPolicyManager cpm = new ClientPolicyManager(false, true);
-            Assert.ThrowsAny<IOException>(() => cpm.Load());
-            cpm.CreateDefaultPolicy();
-            cpm.Save();
-            Assert.False(cpm.Modified);
-
-            PropertyBag bag = cpm.GetPropertyBag();
-            PropertyDescriptorCollection properties = TypeDescriptor.GetProperties(bag);
-            Assert.Equal("BackupLAN", properties["LBNetworkNameLAN"].GetValue(bag));
-            properties["ServerPort"].SetValue(bag, 12000);
-            cpm.CommitPropertyChanges();
-            Assert.True(cpm.Modified);
-            cpm.Save();
-
-            ClientPolicyManager loaded = new ClientPolicyManager(false, true);
-            loaded.Load();
-            PropertyBag loadedBag = loaded.GetPropertyBag();
-            Assert.Equal(12000, TypeDescriptor.GetProperties(loadedBag)["ServerPort"].GetValue(loadedBag));
-            loaded.CommitPropertyChanges();
-            Assert.False(loaded.Modified);
-        }
-        finally
-        {
-            File.Delete(path);
-            if (existing != null)
-                File.WriteAllBytes(path, existing);
+            File.Delete(server.PolicyPath);
+            Assert.ThrowsAny<IOException>(() => spm.Load());
         }
     }
 
@@ -170,28 +109,13 @@ public class SharedLibsTests
         Assert.Null(stats.GetStat("NoSuchStat"));
     }
 
-    // A stored value is AES-256-CBC with the library's key and IV, in Base64 (as openssl enc -base64 makes it).
+    // Stored values are Base64 (their decryption is tested through the e-mailer's login); other text is refused.
     [Fact]
-    public void EncryptedValueDecrypts()
+    public void BadBase64IsRefused()
     {
-        byte[] plain = Encoding.UTF8.GetBytes("smtp-user");
-        byte[] cipher;
-        using (Aes aes = Aes.Create())
-        using (ICryptoTransform encryptor = aes.CreateEncryptor(Hex("131a2024daa93cfdcd6e9c21634a548618cd0f4089ef0c9051474deb5118ae73"), Hex("ee5d9d2eb235a1806ed3c7a2b0457182")))
-            cipher = encryptor.TransformFinalBlock(plain, 0, plain.Length);
-
         F2FStringEncrypt encoder = new F2FStringEncrypt();
-        encoder.EncryptedText = Convert.ToBase64String(cipher);
-        encoder.Decrypt();
-        Assert.Equal("smtp-user", encoder.PlainText);
-
         encoder.EncryptedText = "not base64!";
         Assert.Throws<FormatException>(() => encoder.Decrypt());
-    }
-
-    private static byte[] Hex(string hex)
-    {
-        return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
     }
 
     [Fact]

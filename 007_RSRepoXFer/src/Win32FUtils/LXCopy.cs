@@ -22,10 +22,11 @@ namespace Win32FUtils
             public bool Cancel;         // stop the copy
         }
 
+        /// <summary>
+        /// One for each file copied.
+        /// </summary>
         public struct ST_CopyFileDetails
         {
-            public string SourcePathname;
-            public string DestinationPathname;
         }
 
         public delegate void CopyCompleteHandler(List<ST_CopyFileDetails> filescopied);
@@ -105,12 +106,7 @@ namespace Win32FUtils
                 }
 
                 if (Win32FolderAndFiles.CopyFileW(file, target, false))
-                {
-                    ST_CopyFileDetails details = new ST_CopyFileDetails();
-                    details.SourcePathname = file;
-                    details.DestinationPathname = target;
-                    filescopied.Add(details);
-                }
+                    filescopied.Add(new ST_CopyFileDetails());
             }
 
             if (canceled)

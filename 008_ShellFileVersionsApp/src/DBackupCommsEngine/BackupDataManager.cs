@@ -191,14 +191,10 @@ namespace DBackupCommsEngine
 						}
 					}
 				}
-				else if (szJob == "DDSMaintenance3")
+				else
 				{
 					szErrors = m_sbChecksumErrors.ToString();
 					m_sbChecksumErrors.Length = 0;
-				}
-				else
-				{
-					return 1;
 				}
 				Save();
 				return 0;
@@ -227,7 +223,7 @@ namespace DBackupCommsEngine
 			return iDeleted;
 		}
 
-		// Per client its latest backup sets (all when iMaxSetsPerClient is 0), newest first.
+		// Per client its latest backup sets, newest first.
 		public string GetBackupSetSummaryXML(string szComputerName, int iMaxSetsPerClient)
 		{
 			lock(this)
@@ -240,16 +236,15 @@ namespace DBackupCommsEngine
 				{
 					XmlElement clientReport = (XmlElement) report.AppendChild(doc.CreateElement("Client"));
 					clientReport.SetAttribute("Name", client.GetAttribute("Name"));
-					List<XmlElement> sets = NewestFirst(Nodes(client, "Set[@Deleted!='True']"), "Created");
-					for (int i = 0; (i != sets.Count) && ((iMaxSetsPerClient <= 0) || (i != iMaxSetsPerClient)); i++)
+					foreach (XmlElement set in NewestFirst(Nodes(client, "Set[@Deleted!='True']"), "Created").Take(iMaxSetsPerClient))
 					{
 						XmlElement setReport = (XmlElement) clientReport.AppendChild(doc.CreateElement("BackupSet"));
 						foreach (string szAttribute in new string[]{"Name", "Type", "Created", "Closed", "Status"})
 						{
-							setReport.SetAttribute(szAttribute, sets[i].GetAttribute(szAttribute));
+							setReport.SetAttribute(szAttribute, set.GetAttribute(szAttribute));
 						}
 						long lSize = 0;
-						List<XmlElement> versions = Nodes(client, "File/Version[@Set='" + sets[i].GetAttribute("ID") + "']");
+						List<XmlElement> versions = Nodes(client, "File/Version[@Set='" + set.GetAttribute("ID") + "']");
 						foreach (XmlElement version in versions)
 						{
 							lSize += long.Parse(version.GetAttribute("Size"));
@@ -434,7 +429,7 @@ namespace DBackupCommsEngine
 						{
 							foreach (XmlElement version in Nodes(file, "Version"))
 							{
-								sbResponse.AppendFormat("FN={0}\tBT={1}\tMT={2}\tOS={3}\tSI={4:X}\n", szName, version.GetAttribute("BT"), version.GetAttribute("MT"), version.GetAttribute("OS"), uint.Parse(version.GetAttribute("Set")));
+								sbResponse.AppendFormat("FN={0}\tBT={1}\tMT={2}\tOS={3}\tSI={4}\n", szName, version.GetAttribute("BT"), version.GetAttribute("MT"), version.GetAttribute("OS"), version.GetAttribute("Set"));
 							}
 						}
 					}

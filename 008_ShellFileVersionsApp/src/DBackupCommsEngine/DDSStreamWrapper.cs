@@ -19,7 +19,6 @@ namespace DDSStreamWrapper
 		public CryptoStreamWrapper(string szPathname, long lOffset, FileMode mode, FileAccess access)
 		{
 			m_fRestoredFile = new FileStream(szPathname, mode, access);
-			m_fRestoredFile.Seek(lOffset, SeekOrigin.Current);
 			fout = m_fRestoredFile;
 			m_encStream = m_fRestoredFile;
 		}
@@ -34,7 +33,7 @@ namespace DDSStreamWrapper
 		// Writes the data of a compressed chunk (gzip, at the start of rxStream) to the file
 		public void WriteFromZipStream(GZipStream zipStream, int iUncompressedSize, MemoryStream rxStream)
 		{
-			GZipStream zip = (zipStream != null) ? zipStream : new GZipStream(rxStream, CompressionMode.Decompress, true);
+			GZipStream zip = new GZipStream(rxStream, CompressionMode.Decompress, true);
 			byte[] data = new byte[iUncompressedSize];
 			int iRead = 0;
 			int iLen;

@@ -1,4 +1,3 @@
-using System;
 using Microsoft.Win32;
 using DDSErrorLib;
 using DDSServerNotifications;
@@ -14,24 +13,16 @@ namespace DDSDataInterface
 		public static string GetCurrentPasswordHash()
 		{
 			RegistryKey rk = Registry.LocalMachine.OpenSubKey(ServerInstanceInfo.InstanceRegistryKey, false);
-			object value = rk.GetValue("PasswordHash");
+			string szHash = rk.GetValue("PasswordHash", "").ToString();
 			rk.Close();
-			return (value == null) ? "" : value.ToString();
+			return szHash;
 		}
 
 		public static DDSErrors.DDSERROR SetServerProperty(string szName, string szValue)
 		{
-			try
-			{
-				RegistryKey rk = Registry.LocalMachine.OpenSubKey(ServerInstanceInfo.InstanceRegistryKey, true);
-				rk.SetValue(szName, szValue);
-				rk.Close();
-			}
-			catch (Exception e)
-			{
-				new LBLogger("ServerProperties").LogException(e);
-				return DDSErrors.DDSERROR.DDSERROR_EXCEPTION;
-			}
+			RegistryKey rk = Registry.LocalMachine.OpenSubKey(ServerInstanceInfo.InstanceRegistryKey, true);
+			rk.SetValue(szName, szValue);
+			rk.Close();
 			return DDSErrors.DDSERROR.DDSERROR_NO_ERROR;
 		}
 	}

@@ -67,14 +67,15 @@ namespace ShellFileVersionsApp
 		}
 
 		/// <summary>
-		/// Loads the node's entries from the server and adds its folders as child nodes. Returns false, with the
-		/// server's error shown and the node left empty, when the server refuses. Runs on the UI thread.
+		/// Loads the node's entries from the server and adds its folders as child nodes. When the server refuses,
+		/// its error is shown and the node left empty. Runs on the UI thread.
 		/// </summary>
-		public bool PopulateTreeNodes(BaseTreeNode node)
+		public void PopulateTreeNodes(BaseTreeNode node)
 		{
 			if (InvokeRequired)
 			{
-				return (bool) Invoke(new Func<BaseTreeNode, bool>(PopulateTreeNodes), node);
+				Invoke(new Action<BaseTreeNode>(PopulateTreeNodes), node);
+				return;
 			}
 
 			// The remote path is the node's path below the computer: "backup set\C:\folder"
@@ -84,7 +85,7 @@ namespace ShellFileVersionsApp
 			if (!m_BrowserEngine.GetFolderContents(m_peerServices, szRemotePath, alFolderContents, out szError))
 			{
 				StatusLabel.Text = "Unable to list " + szRemotePath + ": " + szError;
-				return false;
+				return;
 			}
 			node.m_alFolderContents = alFolderContents;
 			foreach (BaseFolderEntry bfe in alFolderContents)
@@ -96,7 +97,6 @@ namespace ShellFileVersionsApp
 			}
 			node.m_tnStatus = BaseTreeNode.TreeNodeStatus.tnsPopulated;
 			StatusLabel.Text = szRemotePath;
-			return true;
 		}
 
 		private void treeView_AfterSelect(object sender, TreeViewEventArgs e)

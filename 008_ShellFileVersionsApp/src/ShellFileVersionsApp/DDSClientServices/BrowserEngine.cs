@@ -15,40 +15,37 @@ namespace DDSClientServices
 	{
 		DDSErrorLib.LBLogger m_log = new DDSErrorLib.LBLogger("BrowserEngine");
 
-		// The connection once logged in; null with the error's text when either fails
-		DDSClientCommsEngine Connect(DDSClientPeerRemotingServices peerServices, out string szError)
+		delegate bool Request(DDSClientCommsEngine engine, out string szError);
+
+		// Connects, logs in and runs request (if any) on the connection; false with the error's text when any fails
+		bool Run(DDSClientPeerRemotingServices peerServices, Request request, out string szError)
 		{
 			DDSClientCommsEngine engine = null;
 			try
 			{
 				engine = new DDSClientCommsEngine(peerServices);
 				MsgHeader reply;
-				if (engine.SendRequest(DBackupMsgType.DBackupMsgType_DDSClient_ServerLoginRequest, peerServices.m_szProductKey, out reply, out szError))
-				{
-					return engine;
-				}
+				return engine.SendRequest(DBackupMsgType.DBackupMsgType_DDSClient_ServerLoginRequest, peerServices.m_szProductKey, out reply, out szError)
+					&& (request == null || request(engine, out szError));
 			}
 			catch (Exception ex)
 			{
 				m_log.LogException(ex);
 				szError = ex.Message;
+				return false;
 			}
-			if (engine != null)
+			finally
 			{
-				engine.Close();
+				if (engine != null)
+				{
+					engine.Close();
+				}
 			}
-			return null;
 		}
 
 		public bool Login(DDSClientPeerRemotingServices peerServices, out string szError)
 		{
-			DDSClientCommsEngine engine = Connect(peerServices, out szError);
-			if (engine == null)
-			{
-				return false;
-			}
-			engine.Close();
-			return true;
+			return Run(peerServices, null, out szError);
 		}
 
 		/// <summary>
@@ -57,15 +54,10 @@ namespace DDSClientServices
 		/// </summary>
 		public bool GetFolderContents(DDSClientPeerRemotingServices peerServices, string szRemotePath, ArrayList alFolderContents, out string szError)
 		{
-			DDSClientCommsEngine engine = Connect(peerServices, out szError);
-			if (engine == null)
-			{
-				return false;
-			}
-			try
+			return Run(peerServices, delegate (DDSClientCommsEngine engine, out string szRequestError)
 			{
 				MsgHeader reply;
-				if (!engine.SendRequest(DBackupMsgType.DBackupMsgType_DDSClient_FolderInfoRequest, szRemotePath, out reply, out szError))
+				if (!engine.SendRequest(DBackupMsgType.DBackupMsgType_DDSClient_FolderInfoRequest, szRemotePath, out reply, out szRequestError))
 				{
 					return false;
 				}
@@ -95,17 +87,7 @@ namespace DDSClientServices
 					}
 				}
 				return true;
-			}
-			catch (Exception ex)
-			{
-				m_log.LogException(ex);
-				szError = ex.Message;
-				return false;
-			}
-			finally
-			{
-				engine.Close();
-			}
+			}, out szError);
 		}
 
 		/// <summary>
@@ -114,15 +96,10 @@ namespace DDSClientServices
 		/// </summary>
 		public bool RestoreRemoteFile(DDSClientPeerRemotingServices peerServices, string szRemotePathname, string szBackupDate, string szCreatedTicks, string szLastModifiedTicks, long lOriginalSize, string szTargetPathname, bool bRestoreSecurity, out string szError)
 		{
-			DDSClientCommsEngine engine = Connect(peerServices, out szError);
-			if (engine == null)
-			{
-				return false;
-			}
-			try
+			return Run(peerServices, delegate (DDSClientCommsEngine engine, out string szRequestError)
 			{
 				MsgHeader reply;
-				if (!engine.SendRequest(DBackupMsgType.DBackupMsgType_DDSClient_FileRestoreRequest, "FN=" + szRemotePathname + "\nBT=" + szBackupDate, out reply, out szError))
+				if (!engine.SendRequest(DBackupMsgType.DBackupMsgType_DDSClient_FileRestoreRequest, "FN=" + szRemotePathname + "\nBT=" + szBackupDate, out reply, out szRequestError))
 				{
 					return false;
 				}
@@ -134,17 +111,7 @@ namespace DDSClientServices
 				File.SetCreationTime(szTargetPathname, new DateTime(long.Parse(szCreatedTicks)));
 				File.SetLastWriteTime(szTargetPathname, new DateTime(long.Parse(szLastModifiedTicks)));
 				return true;
-			}
-			catch (Exception ex)
-			{
-				m_log.LogException(ex);
-				szError = ex.Message;
-				return false;
-			}
-			finally
-			{
-				engine.Close();
-			}
+			}, out szError);
 		}
 	}
 }
