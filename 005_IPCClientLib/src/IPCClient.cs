@@ -158,6 +158,7 @@ namespace IPCClientLib
             try
             {
                 object asyncState = new object();
+                _cancelledEvent.Reset();
 
 				_client.BeginIPCSend(msgType, msg.ToString(), timeout, EndIPCSend, asyncState);
             }

@@ -102,6 +102,10 @@ namespace IPCClientLib
                 // The same timeout is used twice: passed to the service and used for the local
                 // wait.
                 result = _ipcClient.GetResult(timeout);
+                // A cancelled call is still pending, so its client is dropped and the next send
+                // starts a new one.
+                if (result.Length == 1 && result[0] == IPCClient._cancelledErrorMsg)
+                    CloseSession();
             }
             catch (TimeoutException)
             {
@@ -192,7 +196,7 @@ namespace IPCClientLib
         }
 
         /// <summary>
-        /// Has no effect when no send is in progress, because there is then no client to signal.
+        /// Has no effect when no send is in progress: the next send clears it.
         /// </summary>
         public void SignalCancel()
         {

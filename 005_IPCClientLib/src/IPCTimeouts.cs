@@ -32,9 +32,8 @@ namespace IPCClientLib
                 dTm /= _bytesPerMegabyte;  // Convert to megabytes
                 dTm *= IPCDataSizeTimeoutFactor * _millsecondsPerMinute;  // Calculate the timeout in milliseconds (note that we use the IPCDataSizeTimeoutFactor time/data ratio)
 
-                // Very large sizes overflow the int cast; the result is left unchecked here and
-                // only raised to the minimum afterwards.
-                tm = (int)dTm;
+                // Very large sizes get the largest timeout an int holds.
+                tm = (int)Math.Min(dTm, int.MaxValue);
 
                 // Ensure timeout >= _minTimeout
                 tm = Math.Max(tm, _minTimeout);

@@ -19,6 +19,8 @@ public class IPCClientTests
     {
         public string[] IPCSend(IPCMessageTypesIPCMessageType msgType, string someText, int timeoutMs)
         {
+            if (someText == "slow")
+                System.Threading.Thread.Sleep(3000);
             return new string[] { msgType + ":" + someText, timeoutMs.ToString() };
         }
 
@@ -126,9 +128,34 @@ public class IPCClientTests
     }
 
     [Fact]
+    public void CancelReachesOnlyTheSendInProgress()
+    {
+        ServiceHost host = StartServer();
+        try
+        {
+            IPCClientEndPoint endPoint = new IPCClientEndPoint();
+            Task<string[]> send = Task.Run(() => endPoint.IPCSend("slow", 30000));
+            while (!send.Wait(100))
+                endPoint.SignalCancel();
+            Assert.Equal(new[] { "Error - The operation was cancelled." }, send.Result);
+            Assert.Equal("MessageType_OnDemandJob:second", endPoint.IPCSend("second", 5000)[0]);
+            endPoint.SignalCancel();
+            Assert.Equal("MessageType_OnDemandJob:third", endPoint.IPCSend("third", 5000)[0]);
+            endPoint.Close();
+        }
+        finally { host.Close(); }
+    }
+
+    [Fact]
     public void TimeoutScalesWithSizeAndFactorNeverUnderOneMinute()
     {
         Assert.Equal(1200000, IPCTimeouts.CalculateTimeoutFromFileSize(10 * 1048576L));
         Assert.Equal(60000, IPCTimeouts.CalculateTimeoutFromFileSize(100 * 1024));
+    }
+
+    [Fact]
+    public void TimeoutTooLargeForAnIntIsTheLargest()
+    {
+        Assert.Equal(int.MaxValue, IPCTimeouts.CalculateTimeoutFromFileSize(40L << 30));
     }
 }
