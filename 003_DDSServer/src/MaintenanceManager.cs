@@ -623,7 +623,7 @@ void CleanUpBadFilesFolders()
 			// The next time is advanced from the scheduled time, not from now. If the thread falls
 			// several periods behind, the job runs on consecutive passes until the schedule is
 			// ahead of the clock again. The same pattern is used for portal contact, deletion
-			// purge, size checks and disk-full emails.
+			// purge and size checks.
 			_dtNextBadFilesCleanUpTime = _dtNextBadFilesCleanUpTime.AddDays(_badFilesCleanUpPeriodDays);
 			double dblDaysToDeleteBadFilesOlderThanXAgo = _daysToKeepBadFilesFor * (-1);
 			// Bad files older than this date are removed. With the default of 60 days, anything
@@ -1142,9 +1142,9 @@ bool DoDDSSizeCheck()
 
                     DDSServerNotifications.ServerEmailerSync es = new DDSServerNotifications.ServerEmailerSync();
                     if(es.SendDiskFullEMail() )
-                        m_dtNextDiskFullNotificationTime = m_dtNextDiskFullNotificationTime.AddDays(1);
+                        m_dtNextDiskFullNotificationTime = System.DateTime.Now.AddDays(1);
                     else
-                        m_dtNextDiskFullNotificationTime = m_dtNextDiskFullNotificationTime.AddHours(1);
+                        m_dtNextDiskFullNotificationTime = System.DateTime.Now.AddHours(1);
                 }
 
                 // StatsVolume

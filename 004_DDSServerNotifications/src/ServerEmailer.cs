@@ -130,8 +130,7 @@ namespace DDSServerNotifications
                 log.LogException(e);
             }
 
-            // Runs after the registry read and overwrites the sender built above with the policy
-            // value, even when that value is empty.
+            // Runs after the registry read; a policy sender, when set, replaces the default above.
             LoadConfig();
         }
 
@@ -151,7 +150,8 @@ namespace DDSServerNotifications
                     policy.Load();
 
                     m_szNotificationEmailAddresses = policy.GetStringValue("NotificationTo");
-                    m_szFromAddress = policy.GetStringValue("NotificationFrom");
+                    string szFrom = policy.GetStringValue("NotificationFrom");
+                    m_szFromAddress = string.IsNullOrEmpty(szFrom) ? "RestoreSure_Server@" + m_szComputerName : szFrom;
                     m_szSMTPServer = policy.GetStringValue("SMTPServer");
                 }
             }

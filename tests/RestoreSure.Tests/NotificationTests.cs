@@ -49,12 +49,17 @@ public class NotificationTests
             Assert.Contains("text/plain", mails[0][2]);
             Assert.Contains("text/html", mails[4][2]);
 
+            // An empty sender in the policy keeps the default one
+            server.SetPolicyValue("NotificationFrom", "");
+            Assert.True(new ServerEmailerSync().SendServerStartEMail());
+            Assert.Contains("From: RestoreSure_Server@" + Host, sink.Wait(6)[5][2]);
+
             // A bad recipient list (an empty entry) is reported as failure, with its reason
             server.SetPolicyValue("NotificationTo", "admin@localhost;");
             string error;
             Assert.False(new ServerEmailerSync().SendEMail("Server Started.", "body", out error));
             Assert.NotEqual("", error);
-            Assert.Equal(5, sink.Wait(0).Length);
+            Assert.Equal(6, sink.Wait(0).Length);
         }
     }
 
@@ -202,7 +207,7 @@ public class NotificationTests
         }
     }
 
-    static string RepoFile(string relative)
+    internal static string RepoFile(string relative)
     {
         DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, relative)))

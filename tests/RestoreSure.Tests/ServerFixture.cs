@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
 using Microsoft.Win32;
@@ -16,7 +17,7 @@ using DDSServerNotifications;
 public class ServerFixture : IDisposable
 {
     public const string ProductKey = "TEST-PRODUCT-KEY";
-    public const string AdminPassword = "admin password";
+    public const string AdminPassword = "RS4-local-admin";   // the README's
 
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "server-" + Path.GetRandomFileName());
     public readonly int Port = FreePort();
@@ -29,11 +30,8 @@ public class ServerFixture : IDisposable
         File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, DDSProfileManagement.ServerPolicyManager.ServerPolicyFileName), PolicyPath);
         SetPolicyValue("DataPath", Path.Combine(Folder, "DATA").Replace('/', '\\'));
 
-        uint[] hash = new uint[6];
-        StringBuilder passwordHash = new StringBuilder();
-        CHServices.CHGenerator generator = new CHServices.CHGenerator();
-        generator.GenerateCryptohash(Encoding.ASCII.GetBytes(AdminPassword), hash);
-        generator.ConvertHashToString(hash, passwordHash, false);
+        // The admin password's hash as the shipped registry setup holds it
+        string passwordHash = Regex.Match(File.ReadAllText(NotificationTests.RepoFile("003_DDSServer/setup-registry.sh")), "\"PasswordHash\" type=\"string\">(\\w+)<").Groups[1].Value;
 
         using (RegistryKey rk = ServerKey)
         {
@@ -42,7 +40,7 @@ public class ServerFixture : IDisposable
             rk.SetValue("ProductKey", ProductKey);
             rk.SetValue("LicenseKey", "TEST-LICENSE-KEY");
             rk.SetValue("SNS", Guid.NewGuid().ToString());
-            rk.SetValue("PasswordHash", passwordHash.ToString());
+            rk.SetValue("PasswordHash", passwordHash);
             rk.SetValue("SMTPServer_SMTPServerPort", 2525);
             rk.SetValue("ServerWebServiceURL", "http://127.0.0.1:8181/ServerInformationOperations.asmx");
             rk.SetValue("UDPMulticastAddress", "127.0.0.1");
