@@ -116,7 +116,7 @@ namespace LBClientManager
       try
       {
         string path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-        path = System.IO.Path.Combine(path, "TelroLin\\RestoreSure Logs");
+        path = System.IO.Path.Combine(path, "TelroLin", "RestoreSure Logs");
         this.labelLoggingPath.Text = "Log path: " + path;
       }
       catch (Exception ex)

@@ -34,7 +34,7 @@ namespace DDSErrorLib
 
 		public string OutputFolder
 		{
-			get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TelroLin\\RestoreSure Logs"); }
+			get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TelroLin", "RestoreSure Logs"); }
 		}
 
 		/// <summary>An operation message.</summary>

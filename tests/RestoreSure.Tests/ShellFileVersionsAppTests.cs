@@ -129,6 +129,17 @@ public class ShellFileVersionsAppTests : IDisposable
         Assert.Equal(string.Format(status, _server.Port), Find<Label>(_form, "StatusLabel").Text);
     }
 
+    // Names without an extension share one icon entry and its type name
+    [Fact]
+    public void FilesWithoutAnExtensionAllGetTheShellsTypeName()
+    {
+        Open(ServerFixture.ProductKey);
+        BaseTreeNode drive = Folder("C:", true, "Makefile", "README", "a.txt");
+        BackupSet.Nodes.Add(drive);
+        Find<TreeView>(_form, "treeView").SelectedNode = drive;
+        Assert.Equal(new[] { "File", "File", "TXT File" }, Find<ListView>(_form, "radListView").Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text));
+    }
+
     [Fact]
     public void BrowsingAFolderShowsTheServersRefusal()
     {

@@ -77,9 +77,8 @@ namespace ShellFileVersionsApp
 				if ( iLastIndexOfDot != -1 )
 				{
 
-					// The extension here is taken without the dot, unlike the cache keys in
-					// AddIcon, which keep it.
-					string szExt = szFilename.Substring(iLastIndexOfDot+1);
+					// The extension keeps its dot, as in AddIcon.
+					string szExt = szFilename.Substring(iLastIndexOfDot);
 					IntPtr hImgSmall =	Win32.SHGetFileInfo(szExt, Win32.FILE_ATTRIBUTE_NORMAL, ref m_shinfo, (uint)Marshal.SizeOf(m_shinfo), Win32.SHGFI_ICON | Win32.SHGFI_DISPLAYNAME | Win32.SHGFI_USEFILEATTRIBUTES | Win32.SHGFI_SMALLICON);
 					// A zero return means no info was produced, so null is returned and callers
 					// must handle a missing icon.
@@ -137,12 +136,12 @@ namespace ShellFileVersionsApp
 		public bool GetIconForThisFile(string szFilename, ref int iImageListIndex, out string szTypeName)
 		{
             szTypeName = "";
-			String szExt = "";
+			String szExt = "unknownextension";
 
 			if ( szFilename.LastIndexOf(".") != -1 )
 			{
 				// The key includes the dot, such as ".txt", to match AddIcon's keys. A name
-				// without a dot gives "", which AddIcon never stores.
+				// without a dot is looked up under AddIcon's "unknownextension".
 				szExt = szFilename.Substring( szFilename.LastIndexOf(".")).ToLower();
 			}
 
