@@ -1,7 +1,8 @@
 #!/bin/sh
 # Writes the server's registry values where Mono keeps HKLM for this run (values.xml files under
 # $MONO_REGISTRY_PATH/LocalMachine), unless the server's key already has them: the loopback NIC, plain
-# ProductKey/LicenseKey/SNS settings, the hash of the admin password RS4-local-admin, and the SMTP, portal and UDP heartbeat settings on 127.0.0.1.
+# ProductKey/LicenseKey/SNS settings, the hash of the admin password RS4-local-admin, and the SMTP, portal
+# and UDP heartbeat settings on 127.0.0.1.
 key="$MONO_REGISTRY_PATH/LocalMachine/software/telrolin software/restoresure/restoresure server"
 [ -f "$key/values.xml" ] && exit 0
 mkdir -p "$key"

@@ -130,7 +130,7 @@ namespace DDSServerNotifications
                 log.LogException(e);
             }
 
-            // Runs after the registry read; a policy sender, when set, replaces the default above.
+            // Runs after the registry read; a policy sender, when set, replaces the sender built above.
             LoadConfig();
         }
 
@@ -151,7 +151,8 @@ namespace DDSServerNotifications
 
                     m_szNotificationEmailAddresses = policy.GetStringValue("NotificationTo");
                     string szFrom = policy.GetStringValue("NotificationFrom");
-                    m_szFromAddress = string.IsNullOrEmpty(szFrom) ? "RestoreSure_Server@" + m_szComputerName : szFrom;
+                    if (szFrom != "")
+                        m_szFromAddress = szFrom;
                     m_szSMTPServer = policy.GetStringValue("SMTPServer");
                 }
             }
