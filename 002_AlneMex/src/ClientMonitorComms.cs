@@ -3,6 +3,7 @@ using System.Text;
 using System.Threading;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.Security.AccessControl;
 
 namespace AlneMex
 {
@@ -85,9 +86,9 @@ namespace AlneMex
 
 		/// <summary>
         /// Creates a per process kernel objects
-        /// Currently the resources are created with a NULL DACL
-        /// This allows any process to open a handle to the resources and 
-        /// perform any functions on them
+        /// The resources are created with a DACL that gives full access to the system,
+        /// administrators and interactive users only (the client service and the
+        /// monitors in the users' sessions)
         /// </summary>
 		private bool InitKernelObjects(bool bCreate)
 		{
@@ -97,8 +98,8 @@ namespace AlneMex
             // the object rather than open it
             bCreate = true;
 
-            IntPtr pSD = new IntPtr(Win32CMC.LocalAlloc(Win32CMC.LPTR,
-                Win32CMC.SECURITY_DESCRIPTOR_MIN_LENGTH));
+            IntPtr pSD = Win32CMC.LocalAlloc(Win32CMC.LPTR,
+                Win32CMC.SECURITY_DESCRIPTOR_MIN_LENGTH);
             if (pSD == IntPtr.Zero)
             {
                 return false;
@@ -109,8 +110,14 @@ namespace AlneMex
                 Win32CMC.LocalFree(pSD);
                 return false;
             }
+            // the DACL lies in the same block, after the descriptor
+            RawAcl dacl = new RawSecurityDescriptor("D:(A;;GA;;;SY)(A;;GA;;;BA)(A;;GA;;;IU)").DiscretionaryAcl;
+            byte[] daclBytes = new byte[dacl.BinaryLength];
+            dacl.GetBinaryForm(daclBytes, 0);
+            IntPtr pDacl = pSD + Win32CMC.SECURITY_DESCRIPTOR_MIN_LENGTH / 2;
+            Marshal.Copy(daclBytes, 0, pDacl, daclBytes.Length);
             if (!Win32CMC.SetSecurityDescriptorDacl(pSD, true,
-                    IntPtr.Zero, false))
+                    pDacl, false))
             {
                 Win32CMC.LocalFree(pSD);
                 return false;
@@ -144,7 +151,7 @@ namespace AlneMex
                         // file handle, otherwise the following error occurs:
                         // "System.ComponentModel.Win32Exception: Access is denied"
                         // despite permission being set correctly!!
-                        m_MMFHandle = Win32CMC.CreateFileMapping(0xFFFFFFFF, ref SA,
+                        m_MMFHandle = Win32CMC.CreateFileMapping(new IntPtr(-1), ref SA,
                             Win32CMC.PAGE_READWRITE, 0, BUFFER_SIZE_BYTES, 
                             GetKernelObjectName("LANBak_" + m_szIPCName + "_Mapping"));
 

@@ -21,8 +21,8 @@ namespace AlneMex
             public bool bInheritHandle;
         }
 
-        [DllImport("Kernel32.dll")]
-        public static extern IntPtr CreateFileMapping(uint hFile,
+        [DllImport("Kernel32.dll", SetLastError = true)]
+        public static extern IntPtr CreateFileMapping(IntPtr hFile,
             ref SECURITY_ATTRIBUTES lpAttributes, uint flProtect,
             uint dwMaximumSizeHigh, uint dwMaximumSizeLow, String lpName);
 
@@ -41,11 +41,11 @@ namespace AlneMex
         [DllImport("Kernel32.dll")]
         public static extern bool CloseHandle(IntPtr hObject);
 
-        [DllImport("Kernel32.dll")]
+        [DllImport("Kernel32.dll", SetLastError = true)]
         public static extern IntPtr CreateEvent(ref SECURITY_ATTRIBUTES lpEventAttributes,
             bool bManualReset, bool bInitialState, String lpName);
 
-        [DllImport("Kernel32.dll")]
+        [DllImport("Kernel32.dll", SetLastError = true)]
         public static extern bool SetEvent(IntPtr hEvent);
 
         [DllImport("Kernel32.dll")]
@@ -62,11 +62,15 @@ namespace AlneMex
         public static extern uint WaitForSingleObject(IntPtr hHandle,
             uint dwMilliseconds);
 
-        [DllImport("Kernel32.dll", SetLastError = true)]
-        public static extern uint GetLastError();
+        // the error of the last import called with SetLastError, saved by the runtime before
+        // its own calls can overwrite it
+        public static uint GetLastError()
+        {
+            return (uint)Marshal.GetLastWin32Error();
+        }
 
         [DllImport("Kernel32.dll")]
-        public static extern uint LocalAlloc(uint uFlags, uint uBytes);
+        public static extern IntPtr LocalAlloc(uint uFlags, uint uBytes);
 
         [DllImport("Kernel32.dll")]
         public static extern uint LocalFree(IntPtr hMem);

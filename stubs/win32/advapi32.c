@@ -1,5 +1,5 @@
 /* Stand-in for advapi32's security descriptor calls. The stand-in's named objects are open to every
- * local user (mode 0666), which is what the callers' NULL DACL asks for, so both calls succeed untouched. */
+ * local user (mode 0666) and no DACL is applied to them, so both calls succeed untouched. */
 #include "w32standin.h"
 
 WINAPI BOOL InitializeSecurityDescriptor(void *pSecurityDescriptor, DWORD dwRevision)

@@ -38,9 +38,11 @@ struct w32_handle *w32_handle_find(const void *key, int kinds, int remove)
 	return h;
 }
 
+/* Also in errno, which the runtime saves for Marshal.GetLastWin32Error after an import with SetLastError. */
 void w32_set_error(DWORD err)
 {
 	last_error = err;
+	errno = (int)err;
 }
 
 DWORD w32_error_from_errno(int e)

@@ -11,9 +11,13 @@ struct w32_view {
 	size_t len;
 };
 
-WINAPI HANDLE CreateFileMapping(DWORD hFile, void *sa, DWORD flProtect, DWORD dwMaximumSizeHigh,
+WINAPI HANDLE CreateFileMapping(HANDLE hFile, void *sa, DWORD flProtect, DWORD dwMaximumSizeHigh,
 	DWORD dwMaximumSizeLow, const char *lpName)
 {
+	if (hFile != INVALID_HANDLE_VALUE) {	/* no file handle is one of this library's */
+		w32_set_error(ERROR_INVALID_HANDLE);
+		return NULL;
+	}
 	return w32_object_open(W32_MAPPING, lpName, (size_t)dwMaximumSizeHigh << 32 | dwMaximumSizeLow, 1, NULL);
 }
 

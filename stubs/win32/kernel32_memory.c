@@ -1,15 +1,10 @@
-/* Stand-in for kernel32's LocalAlloc and LocalFree. Blocks are always fixed and zero-filled, and lie
- * below 4 GB so that callers declaring the result as a 32-bit value get the whole address. */
+/* Stand-in for kernel32's LocalAlloc and LocalFree. Blocks are always fixed and zero-filled. */
 #include "w32standin.h"
 #include <sys/mman.h>
 
-#ifndef MAP_32BIT
-#define MAP_32BIT 0
-#endif
-
 WINAPI void *LocalAlloc(DWORD uFlags, DWORD uBytes)
 {
-	size_t *p = mmap(NULL, uBytes + 16, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS | MAP_32BIT, -1, 0);
+	size_t *p = mmap(NULL, uBytes + 16, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS, -1, 0);
 	if (p == MAP_FAILED) {
 		w32_set_error(ERROR_NOT_ENOUGH_MEMORY);
 		return NULL;
