@@ -191,11 +191,12 @@ namespace ByteLevelFileLibSupport
         {
             base.Dispose(disposing);
 
-            // Close also reaches here through base.Close, before m_IsClosed is set, so this check
-            // does not stop the native close from running twice on that path.
+            // Close also reaches here through base.Close; marking the stream closed here keeps
+            // Close from running the native close a second time.
             if (m_IsClosed == false && ByteLevelComCtrl != null)
             {
                 ByteLevelComCtrl.DiffStream_Close();
+                m_IsClosed = true;
             }
         }
 

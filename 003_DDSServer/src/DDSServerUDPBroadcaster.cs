@@ -68,11 +68,6 @@ namespace DDSServer
 				ServerPolicyManager sym = new ServerPolicyManager(true);
 				sym.Load();
 
-				string szDataDrive = GetDataPath();
-				// Only the drive root is kept, so "d:\data\dds" gives "d:\". With no backslash,
-				// IndexOf is -1 and the result is an empty string.
-				m_szDDSDrive =  szDataDrive.Substring(0, szDataDrive.IndexOf(@"\") + 1);
-				
 				m_szLANBakNetworkName = sym.GetStringValue("LBNetworkNameLAN");
 
 				string szRegKey = ServerInstanceInfo.InstanceRegistryKey;
@@ -112,6 +107,12 @@ namespace DDSServer
 
 				bool retryNasLogon = false;
 				m_NAS.GetFromRegistry(szRegKey, ref retryNasLogon);
+
+				// The data path depends on the NAS settings just read.
+				string szDataDrive = GetDataPath();
+				// Only the drive root is kept, so "d:\data\dds" gives "d:\". With no backslash,
+				// IndexOf is -1 and the result is an empty string.
+				m_szDDSDrive =  szDataDrive.Substring(0, szDataDrive.IndexOf(@"\") + 1);
 				try
 				{
 					//Clear username and password first

@@ -581,21 +581,29 @@ public void DoMaintenance()
             // due time, so most passes do nothing.
             Thread.Sleep(_MaintenanceThreadCycleWaitMs);
 
-            ContactRSPortal();
-            
-            if(IsSystemIdle())
+            // A job that fails is logged, and the next pass runs the jobs again.
+            try
             {
-                bool bDDSSizeCheckDone = DoDDSSizeCheck();
+                ContactRSPortal();
+            
+                if(IsSystemIdle())
+                {
+                    bool bDDSSizeCheckDone = DoDDSSizeCheck();
                 
-                // A deletion purge is tried only when the size check did not finish a discard on
-                // this pass. This keeps two heavy jobs from running back to back.
-                if(!bDDSSizeCheckDone)
-                    bDDSSizeCheckDone = DoDeletionPurge(); // Do another discard if time permits
+                    // A deletion purge is tried only when the size check did not finish a discard on
+                    // this pass. This keeps two heavy jobs from running back to back.
+                    if(!bDDSSizeCheckDone)
+                        bDDSSizeCheckDone = DoDeletionPurge(); // Do another discard if time permits
 	
-                CheckPeriodicStatusReport();
+                    CheckPeriodicStatusReport();
 
-                DoDDSMaintenance();
-                CleanUpBadFilesFolders();
+                    DoDDSMaintenance();
+                    CleanUpBadFilesFolders();
+                }
+            }
+            catch(Exception E)
+            {
+                m_log.LogException(E);
             }
         }
     }

@@ -154,8 +154,15 @@ namespace DDSServer
 				catch(Exception e)
 				{
 					_log.LogException(e);
-					// listener (restart)
-					System.Threading.Thread.Sleep(5000);
+					// listener (restart); Stop's Interrupt during this wait ends the listener
+					try
+					{
+						System.Threading.Thread.Sleep(5000);
+					}
+					catch(ThreadInterruptedException)
+					{
+						m_bDone = false; // stopping
+					}
 				}
 				finally
 				{
@@ -196,7 +203,7 @@ namespace DDSServer
 									   SocketOptionName.ReceiveTimeout,
 									   _rxTimeout);
 
-				// On a non-MTA thread the exception is swallowed by the catch below, so the
+				// On a non-MTA thread the exception is logged by the catch below, and the
 				// connection is never handed to the callback.
 				if( Thread.CurrentThread.GetApartmentState() != System.Threading.ApartmentState.MTA)
 				{
@@ -211,7 +218,10 @@ namespace DDSServer
 
 				_connectionAcceptedEvent(this,client, _networkStream);
 			}
-			catch(Exception ){}
+			catch(Exception e)
+			{
+				_log.LogException(e);
+			}
 		}
 
 	}

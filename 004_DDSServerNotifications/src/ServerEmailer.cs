@@ -376,10 +376,12 @@ namespace DDSServerNotifications
         {
             bool bSuccess = false;
             errorMsg = "";
+            MailMessage emailMsg = null;
+            SmtpClient smtpClient = null;
 
             try
             {
-                MailMessage emailMsg = new MailMessage();
+                emailMsg = new MailMessage();
 
                 emailMsg.From = new MailAddress(szFrom);
                 char[] splitChars = { ';' };
@@ -395,7 +397,7 @@ namespace DDSServerNotifications
                 emailMsg.Body = GetHeader() + szBody + GetFooter();
                 emailMsg.IsBodyHtml = isBodyHtml;
 
-                SmtpClient smtpClient = new SmtpClient();
+                smtpClient = new SmtpClient();
 
                 smtpClient.Port = _smtpServerPort;
                 smtpClient.EnableSsl = _useSSL;
@@ -454,6 +456,14 @@ namespace DDSServerNotifications
                 {
                     errorMsg = e.Message;
                 }
+            }
+            finally
+            {
+                // The message and the client are released, sent or not
+                if (smtpClient != null)
+                    smtpClient.Dispose();
+                if (emailMsg != null)
+                    emailMsg.Dispose();
             }
 
             return bSuccess;

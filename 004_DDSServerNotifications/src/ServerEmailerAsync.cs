@@ -42,8 +42,7 @@ namespace DDSServerNotifications
 
 
         /// <summary>
-        /// Only the queue is released; the timer is not, so call Stop before Dispose or the next
-        /// tick finds _q null.
+        /// Stops the timer, then releases the queue.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -51,6 +50,7 @@ namespace DDSServerNotifications
             {
                 if (disposing)
                 {
+                    Stop();
                     if (_q != null)
                     {
                         _q.Dispose();

@@ -124,8 +124,8 @@ namespace IPCClientLib
 
         #region Public methods
         /// <summary>
-        /// Errors from closing the proxy are swallowed so disposal still runs even when the channel
-        /// is already faulted.
+        /// A proxy that fails to close, such as one whose channel is faulted, is aborted, and
+        /// disposal still runs.
         /// </summary>
         public void Close()
         {
@@ -134,7 +134,9 @@ namespace IPCClientLib
                 _client.Close();
             }
             catch(Exception)
-            { }
+            {
+                _client.Abort();
+            }
 
             try
             {

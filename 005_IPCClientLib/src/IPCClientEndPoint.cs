@@ -200,8 +200,10 @@ namespace IPCClientLib
         /// </summary>
         public void SignalCancel()
         {
-            if (_ipcClient != null)
-                _ipcClient.SignalCancel();
+            // read once: a failing send on another thread may clear the field
+            IPCClient ipcClient = _ipcClient;
+            if (ipcClient != null)
+                ipcClient.SignalCancel();
         }
     }
     #endregion

@@ -885,6 +885,9 @@ namespace LBClientManager
         Cursor.Current = Cursors.Default;
 
         RadMessageBox.Show(this, ex.Message, "Client Manager", MessageBoxButtons.OK);
+
+        // A policy that could not be saved keeps the form open
+        return !m_cpm.Modified;
       }
       finally
       {
@@ -1073,9 +1076,8 @@ namespace LBClientManager
       if (m_SchedulerServiceController.CanStop)
       {
         m_SchedulerServiceController.Stop();
-        // These stop loops have no retry limit, so a service that never leaves a stoppable state
-        // keeps the UI thread waiting here.
-        while (m_SchedulerServiceController.CanStop)
+        // These stop loops wait a minute at most for a service to leave its stoppable state.
+        for (int iWait = 0; m_SchedulerServiceController.CanStop && iWait != 60; iWait++)
         {
           Thread.Sleep(1000);
           m_SchedulerServiceController.Refresh();
@@ -1087,7 +1089,7 @@ namespace LBClientManager
       if (m_ServiceController.CanStop)
       {
         m_ServiceController.Stop();
-        while (m_ServiceController.CanStop)
+        for (int iWait = 0; m_ServiceController.CanStop && iWait != 60; iWait++)
         {
           Thread.Sleep(1000);
           m_ServiceController.Refresh();
@@ -1244,10 +1246,12 @@ namespace LBClientManager
     {
       try
       {
-        Process process = new Process();
-        // Starting the folder path opens it in the shell's default folder viewer.
-        process.StartInfo.FileName = this._log.OutputFolder;
-        process.Start();
+        using (Process process = new Process())
+        {
+          // Starting the folder path opens it in the shell's default folder viewer.
+          process.StartInfo.FileName = this._log.OutputFolder;
+          process.Start();
+        }
       }
       catch (Exception ex)
       {

@@ -108,7 +108,8 @@ public class LBClientManagerTests : IDisposable
         Assert.Equal(2, _prompts.Count);
     }
 
-    // An edited value: closing asks to save; Cancel keeps the window, Yes saves it and touches the scheduler value.
+    // An edited value: closing asks to save; Cancel keeps the window, so does Yes when the save fails (under a file),
+    // Yes saves it and touches the scheduler value.
     [Fact]
     public void EditedPolicyIsSavedWhenClosingSaysYes()
     {
@@ -122,12 +123,18 @@ public class LBClientManagerTests : IDisposable
             Assert.True(form.Visible);
             Assert.Equal(port, Saved("ServerPort"));
 
+            string policy = ClientPolicyManager.PolicyPathname;
+            ClientPolicyManager.PolicyPathname = Path.Combine(policy, "ClientPolicy.xml");
+            Answer(form.Close, DialogResult.Yes, DialogResult.OK);    // then the save's error is shown
+            ClientPolicyManager.PolicyPathname = policy;
+            Assert.True(form.Visible);
+
             Answer(form.Close, DialogResult.Yes, DialogResult.OK);    // then the services' error is shown
             Assert.False(form.Visible);
         }
         Assert.Equal(12001, Saved("ServerPort"));
         Assert.Equal("3", Registry.LocalMachine.OpenSubKey(SchedulerKey).GetValue("StartRandomizeMinutes"));
-        Assert.Equal(new[] { SaveQuestion, SaveQuestion }, _prompts.Skip(1).Take(2));
+        Assert.Equal(new[] { SaveQuestion, SaveQuestion, SaveQuestion }, new[] { 1, 2, 4 }.Select(i => _prompts[i]));
     }
 
     // Cancel with an edited value, answered No: asked once, nothing saved.

@@ -106,6 +106,24 @@ public class MaintenanceTests
         }
     }
 
+    // With the server's key gone, writing the next maintenance time fails; the maintenance after it still comes.
+    [Fact]
+    public void AFailedMaintenanceIsFollowedByTheNext()
+    {
+        using (ServerFixture server = Server())
+        {
+            using (RegistryKey rk = server.ServerKey)
+                rk.SetValue("HoursBetweenMaintenance", "0.002");
+            Store store = new Store(server);
+            store.Save();
+
+            RunMaintenance(() => File.Exists(Path.Combine(store.Folder, "Events.txt")) && store.Events.Split(new[] { "Periodic maintenance started." }, StringSplitOptions.None).Length == 3, 40,
+                () => Registry.LocalMachine.DeleteSubKeyTree(DDSServerNotifications.ServerInstanceInfo.InstanceRegistryKey));
+
+            Assert.DoesNotContain("Periodic maintenance complete.", store.Events);
+        }
+    }
+
     // First due an hour after the start: called as the loop calls it once due.
     [Fact]
     public void DeletionPurgeRemovesTheSetsPastThePolicy()

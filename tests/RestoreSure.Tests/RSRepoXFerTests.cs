@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Win32FUtils;
@@ -77,6 +79,25 @@ public class RSRepoXFerTests : IDisposable
                 count++;
         }
         return count;
+    }
+
+    // MainForm's prompt on its own thread: the answer picked in its dialog reaches the copy
+    [Fact]
+    public void TheAnswerToThePromptOnTheFormsThreadReachesTheCopy()
+    {
+        using (RSRepoXFer.MainForm form = new RSRepoXFer.MainForm())
+        using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 })
+        {
+            timer.Tick += delegate
+            {
+                foreach (RSRepoXFer.SkipOverwriteForm prompt in Application.OpenForms.OfType<RSRepoXFer.SkipOverwriteForm>().Where(f => f.Visible).ToList())
+                    ((Button)prompt.Controls.Find("radButtonOverwrite", true)[0]).PerformClick();
+            };
+            timer.Start();
+            object[] args = { new LXCopy.CopyOptions(), "a.txt" };
+            typeof(RSRepoXFer.MainForm).GetMethod("Temp_EV_skipPrompt", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
+            Assert.True(((LXCopy.CopyOptions)args[0]).Overwrite);
+        }
     }
 
     [Fact]

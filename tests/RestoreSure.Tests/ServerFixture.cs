@@ -119,17 +119,11 @@ public class ServerClient : CommsEngine, IDisposable
     public MsgHeader Request(DBackupMsgType msgType, string text)
     {
         byte[] data = Encoding.Unicode.GetBytes(text == null ? "" : text + "::");
-        MsgHeader header = new MsgHeader();
-        header.szSignature = szDDSMsgSignature;
-        header.msgType = msgType;
-        header.dataType = DBackupMsgDataType.DBackupMsgDataType_Literal;
-        header.lDataSize = data.Length;
-        byte[] buffer = new byte[m_iHeaderSizeInBytes + data.Length];
-        int headerSize = MsgHeaderToByteBuffer(buffer, header);
-        data.CopyTo(buffer, headerSize);
-        NetworkStream stream = _client.GetStream();
-        stream.Write(buffer, 0, buffer.Length);
+        Send(msgType, data.Length, data);
 
+        MsgHeader header = new MsgHeader();
+        byte[] buffer = new byte[m_iHeaderSizeInBytes];
+        NetworkStream stream = _client.GetStream();
         int read = 0;
         while (!ReceiveMsgHeader(buffer, read, ref header))
         {
@@ -139,6 +133,19 @@ public class ServerClient : CommsEngine, IDisposable
             read += count;
         }
         return header;
+    }
+
+    // Sends the header of a message of dataSize bytes, then data: all or only the first of them
+    public void Send(DBackupMsgType msgType, long dataSize, byte[] data)
+    {
+        MsgHeader header = new MsgHeader();
+        header.szSignature = szDDSMsgSignature;
+        header.msgType = msgType;
+        header.dataType = DBackupMsgDataType.DBackupMsgDataType_Literal;
+        header.lDataSize = dataSize;
+        byte[] buffer = new byte[m_iHeaderSizeInBytes + data.Length];
+        data.CopyTo(buffer, MsgHeaderToByteBuffer(buffer, header));
+        _client.GetStream().Write(buffer, 0, buffer.Length);
     }
 
     public void Dispose()

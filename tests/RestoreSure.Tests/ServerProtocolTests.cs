@@ -2,6 +2,10 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using DBackupCommsEngine;
 using DDSErrorLib;
 using Xunit;
@@ -108,8 +112,11 @@ public class ServerProtocolTests : IDisposable
         public override void WriteLine(string message) { Lines.Add(message); }
     }
 
-    [Fact]
-    public void ClosingTheConnectionRaisesConnectionClosed()
+    // Also when the client goes in the middle of a file's data
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void ClosingTheConnectionRaisesConnectionClosed(bool duringStoreData)
     {
         TraceLines trace = new TraceLines();
         Trace.Listeners.Add(trace);
@@ -117,6 +124,8 @@ public class ServerProtocolTests : IDisposable
         {
             ServerClient client = _server.Connect();
             Login(client, ServerFixture.ProductKey);
+            if (duringStoreData)
+                client.Send(DBackupMsgType.DBackupMsgType_DDSClient_StoreData, 100, new byte[10]);
             string expected = "Connection closed: " + client.LocalEndPoint;
             client.Dispose();
             string line;
@@ -124,5 +133,33 @@ public class ServerProtocolTests : IDisposable
             Assert.Equal(expected, line);
         }
         finally { Trace.Listeners.Remove(trace); }
+    }
+}
+
+// The server's program started while its port is taken: its listener waits to retry the bind, and a line entered
+// then stops the program as usual
+public class ServerListenerTests
+{
+    [Fact]
+    public void StopDuringTheRetryAfterAFailedBindStopsTheServer()
+    {
+        using (ServerFixture server = new ServerFixture(false))
+        {
+            TcpListener taken = new TcpListener(IPAddress.Loopback, server.Port);
+            taken.Start();
+            ProcessStartInfo info = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DDSServer.exe"))
+                { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (Process process = Process.Start(info))
+            {
+                Thread.Sleep(3000);
+                process.StandardInput.WriteLine();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                taken.Stop();
+
+                Assert.EndsWith("RestoreSure Server stopped.", output.Trim());
+                Assert.Equal(0, process.ExitCode);
+            }
+        }
     }
 }

@@ -26,7 +26,7 @@ public class ShellFileVersionsAppTests : IDisposable
 
     public void Dispose()
     {
-        _form.Dispose();
+        _form?.Dispose();
         Directory.Delete(_target, true);
         _server.Dispose();
     }
@@ -138,6 +138,13 @@ public class ShellFileVersionsAppTests : IDisposable
         BackupSet.Nodes.Add(drive);
         Find<TreeView>(_form, "treeView").SelectedNode = drive;
         Assert.Equal(new[] { "File", "File", "TXT File" }, Find<ListView>(_form, "radListView").Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text));
+    }
+
+    // A path the shell can't find has no icon
+    [Fact]
+    public void APathTheShellCannotFindGivesNoIcon()
+    {
+        Assert.Null(new ShellIconManager().GetFileIcon(Path.Combine(_target, "gone.txt"), true));
     }
 
     [Fact]

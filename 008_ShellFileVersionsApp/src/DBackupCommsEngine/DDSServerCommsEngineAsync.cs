@@ -138,8 +138,9 @@ namespace DBackupCommsEngine
 		//////////////
 		private bool TestResourceAccess(string szResource)
 		{
-			// If you can't access the specified resource, return false
-			if((szResource == "$ROOT") && (_loggedInAdmin == false))
+			// If you can't access the specified resource, return false; the root may end in separators
+			string szRoot = szResource.TrimEnd('\\');
+			if(((szRoot == "$ROOT") || (szRoot.Length == 0)) && (_loggedInAdmin == false))
 			{
 				return false;
 			}
@@ -180,7 +181,7 @@ namespace DBackupCommsEngine
 				if(iDDSPathOpIdx != -1)
 				{
 					int iOpModeIdx = m_szTextData.IndexOf("OP=");
-					dBackupFileName = m_szTextData.Substring(iOpModeIdx + 3, iDDSPathOpIdx);
+					dBackupFileName = m_szTextData.Substring(iOpModeIdx + 3, iDDSPathOpIdx - (iOpModeIdx + 3));
 					//Modify file path for temporary file use
 					dBackupFileName = "$ROOT\\" + dBackupFileName;
 				}
@@ -196,6 +197,7 @@ namespace DBackupCommsEngine
 			catch (Exception e)
 			{
 				System.Console.Write(e.ToString());
+				return false;
 			}
 			return true;
 		}
@@ -738,7 +740,7 @@ namespace DBackupCommsEngine
 						bool bCompressed = ((this.currentMsgHeader.msgType == DBackupMsgType.DBackupMsgType_DDSClient_StoreData) && (this.currentMsgHeader.szExtraData == "C"));
 
 						// This uses the Buffer Stream...
-						if (this.WriteBufferToTempFile(this._bufferStreamRxBuffer, 0, (int) m_lTotalBytesReceived, bCompressed, (int) this.currentMsgHeader.lVal) == true)
+						if (this.WriteBufferToTempFile(this._bufferStreamRxBuffer, 0, (int) this._rxBufferStream.Position, bCompressed, (int) this.currentMsgHeader.lVal) == true)
 						{
 							// See if we are done...
 							if (this.currentMsgHeader.msgType == DBackupMsgType.DBackupMsgType_DDSClient_StoreSDData)
@@ -770,6 +772,11 @@ namespace DBackupCommsEngine
 						}
 					}
 				}  // if (bytesRead > 0)	
+				else
+				{
+					// The client closed the connection
+					bRetval = false;
+				}
 			}
 			catch(Exception ex)
 			{
@@ -813,7 +820,11 @@ namespace DBackupCommsEngine
 						if (currentMsgHeader.szExtraDataLength > 0)
 						{
 							byte[] extraDataBuffer = new byte[currentMsgHeader.szExtraDataLength];
-							int iLenRead = this._stream.Read(extraDataBuffer, 0, currentMsgHeader.szExtraDataLength);
+							int iLenRead = 0, iRead;
+							while ((iLenRead < extraDataBuffer.Length) && ((iRead = this._stream.Read(extraDataBuffer, iLenRead, extraDataBuffer.Length - iLenRead)) > 0))
+							{
+								iLenRead += iRead;
+							}
 							currentMsgHeader.szExtraData = Encoding.Unicode.GetString(extraDataBuffer);
 							m_lTotalBytesReceived += iLenRead;
 						}
@@ -2217,13 +2228,6 @@ namespace DBackupCommsEngine
 						// Setup to test the retrieved bytes...
 						this.m_CryptoStreamWrapper = new DDSStreamWrapper.CryptoStreamWrapper(szStreamName, 0, FileMode.Open, FileAccess.Read);
 
-						// Close the handle if we asked for one this time.
-						if ((int) fileHandle != -1)
-						{
-							Win32.CloseHandle(fileHandle);
-							fileHandle = (IntPtr) (-1);
-						}
-
 						ddsError = DDSErrorLib.DDSErrors.DDSERROR.DDSERROR_NO_ERROR;
 						bRetval = true;
 					}
@@ -2239,6 +2243,15 @@ namespace DBackupCommsEngine
 					{
 						Console.Write(e.ToString());
 						ddsError = DDSErrorLib.DDSErrors.DDSERROR.DDSERROR_BD_UNKNOWN_ERROR;
+					}
+					finally
+					{
+						// Close the handle if we asked for one this time.
+						if ((int) fileHandle != -1)
+						{
+							Win32.CloseHandle(fileHandle);
+							fileHandle = (IntPtr) (-1);
+						}
 					}
 				}
 				else if (res == 170)
@@ -2461,6 +2474,12 @@ namespace DBackupCommsEngine
 			DDSErrorLib.DDSErrors.DDSERROR ddsError = DDSErrorLib.DDSErrors.DDSERROR.DDSERROR_BD_UNKNOWN_ERROR;
 			if (GetFolderDeleteInfo(this.m_szTextData, ref szDDSPath))
 			{
+				// Check that we are allowed to get to this resource
+				if (!TestResourceAccess(szDDSPath))
+				{
+					return this.SendDDSFolderDeleteResponse(DDSErrorLib.DDSErrors.DDSERROR.DDSERROR_ACCESS_DENIED);
+				}
+
 				// Delete files/folders at this resource!
 				uint lResult = m_BackupDataManager.DeleteFolder(szDDSPath);
 
@@ -3801,10 +3820,10 @@ namespace DBackupCommsEngine
 			}
 
 			// Server the query thru the data interface
-			SetServerPolicy(this.m_szTextData);
+			DDSErrorLib.DDSErrors.DDSERROR ddsError = SetServerPolicy(this.m_szTextData);
 
 			// Send the listing back
-			bRetval = this.SendSetServerPolicyResponse(DDSErrorLib.DDSErrors.DDSERROR.DDSERROR_NO_ERROR);
+			bRetval = this.SendSetServerPolicyResponse(ddsError);
 			return bRetval;
 		}
 
@@ -4478,7 +4497,7 @@ namespace DBackupCommsEngine
 			{
 				// Setup the initial header...
 				this.currentMsgHeader.szSignature = CommsEngine.szDDSMsgSignature;
-				this.currentMsgHeader.msgType = DBackupMsgType.DBackupMsgType_DDSServer_DeleteBackupSetResponse;
+				this.currentMsgHeader.msgType = responseType;
 				this.currentMsgHeader.dataType = DBackupMsgDataType.DBackupMsgDataType_Literal;
 				this.currentMsgHeader.lDataSize = (int) ddsReturn;
 

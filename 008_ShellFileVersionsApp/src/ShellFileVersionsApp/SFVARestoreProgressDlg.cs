@@ -117,11 +117,19 @@ namespace ShellFileVersionsApp
         #endregion
 
         /// <summary>
-        /// Must run after the counting pass so Maximum holds the final m_iTotalFilesToRestore; it
-        /// is reached from the worker thread and touches the progress bar directly.
+        /// Must run after the counting pass so Maximum holds the final m_iTotalFilesToRestore; from
+        /// the worker thread it is marshalled to the dialog's thread, as SetProgressInfo is.
         /// </summary>
         private void InitProgressBar()
         {
+            if (InvokeRequired)
+            {
+                this.Invoke((MethodInvoker)delegate
+                {
+                    InitProgressBar();
+                });
+                return;
+            }
             radProgressBar.Maximum = m_iTotalFilesToRestore;
             radProgressBar.Minimum = 0;
             radProgressBar.Value1 = 0;

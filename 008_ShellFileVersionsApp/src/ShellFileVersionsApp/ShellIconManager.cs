@@ -63,10 +63,16 @@ namespace ShellFileVersionsApp
 			{
 				IntPtr hImgLarge = Win32.SHGetFileInfo( szFilename, 0,ref m_shinfo, (uint)Marshal.SizeOf(m_shinfo), Win32.SHGFI_ICON | Win32.SHGFI_LARGEICON );
 				// The Clone makes a managed icon that does not depend on the shell handle, so the
-				// handle can be destroyed right after. The large path ignores the return value and
-				// uses hIcon as left in m_shinfo.
-				myIcon = (System.Drawing.Icon)System.Drawing.Icon.FromHandle(m_shinfo.hIcon).Clone();
-				Win32.DestroyIcon(m_shinfo.hIcon);
+				// handle can be destroyed right after. A zero return means no icon, so null is returned.
+				if (hImgLarge != IntPtr.Zero)
+				{
+					myIcon = (System.Drawing.Icon)System.Drawing.Icon.FromHandle(m_shinfo.hIcon).Clone();
+					Win32.DestroyIcon(m_shinfo.hIcon);
+				}
+				else
+				{
+					myIcon = null;
+				}
 			}
 			else
 			{
@@ -97,8 +103,15 @@ namespace ShellFileVersionsApp
 				else
 				{
 					IntPtr hImgSmall =	Win32.SHGetFileInfo(szFilename, 0, ref m_shinfo, (uint)Marshal.SizeOf(m_shinfo), Win32.SHGFI_ICON  | Win32.SHGFI_SMALLICON);
-					myIcon = (System.Drawing.Icon)System.Drawing.Icon.FromHandle(m_shinfo.hIcon).Clone();
-					Win32.DestroyIcon(m_shinfo.hIcon);
+					if (hImgSmall != IntPtr.Zero)
+					{
+						myIcon = (System.Drawing.Icon)System.Drawing.Icon.FromHandle(m_shinfo.hIcon).Clone();
+						Win32.DestroyIcon(m_shinfo.hIcon);
+					}
+					else
+					{
+						myIcon = null;
+					}
 				}
 			}
 
