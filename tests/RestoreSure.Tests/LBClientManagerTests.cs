@@ -108,8 +108,8 @@ public class LBClientManagerTests : IDisposable
         Assert.Equal(2, _prompts.Count);
     }
 
-    // An edited value: closing asks to save; Cancel keeps the window, so does Yes when the save fails (under a file),
-    // Yes saves it and touches the scheduler value.
+    // An edited value: closing asks to save; Cancel keeps the window, as does Yes when the save fails (a path under a
+    // file); Yes then saves it and touches the scheduler value.
     [Fact]
     public void EditedPolicyIsSavedWhenClosingSaysYes()
     {
