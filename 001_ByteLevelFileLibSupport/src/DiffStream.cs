@@ -132,7 +132,7 @@ namespace ByteLevelFileLibSupport
             uiRetCode = m_uiInitErrorCode;
         }
 
-        private UInt32 Init(Int32 DiffVersion, string FilePath, Byte[] DefinitionPathBytes, Byte[] PreviousDiffDefinitionBytes)
+        private UInt32 Init(Int32 DiffVersion, string FilePath, Byte[] DefinitionBytes, Byte[] PreviousDiffDefinitionBytes)
         {
             UInt32 iRetCode = 1;
 
@@ -147,22 +147,18 @@ namespace ByteLevelFileLibSupport
             {
                 ByteLevelComCtrl = new ByteLevelFileLibCPPATLLib.F2FByteLevelFileControlClass();
 
-                object PathObj = (object)DefinitionPathBytes;
-                object PreviousDiffObj = (object)PreviousDiffDefinitionBytes;
-
-                UInt32 TmpUInt = 0;
+                object DefinitionObj = DefinitionBytes;
+                object PreviousDiffObj = PreviousDiffDefinitionBytes;
 
                 // The byte arrays are passed boxed by reference together with their lengths, so
                 // neither array may be null.
                 iRetCode = ByteLevelComCtrl.ComputeFileDiff_ByteArray(DiffVersion, 
                                                                       FilePath,
-                                                                      ref PathObj,
-                                                                      DefinitionPathBytes.Length,
+                                                                      ref DefinitionObj,
+                                                                      DefinitionBytes.Length,
                                                                       ref PreviousDiffObj,
                                                                       PreviousDiffDefinitionBytes.Length,
-                                                                      out TmpUInt);
-                // Set only by the byte-array overload.
-                m_CRC = TmpUInt;
+                                                                      out m_CRC);  // Set only by the byte-array overload.
 
                 m_IsInitialized = true;
             }
@@ -248,11 +244,11 @@ namespace ByteLevelFileLibSupport
 
                         // The native side reports the length as a signed high word and an unsigned
                         // low word. Example: high 1 and low 5 give 4294967301.
-                        Len = (Int64)iLenHigh;
+                        Len = iLenHigh;
 
                         Len <<= 32;
 
-                        Len += (Int64)uiLenLow;
+                        Len += uiLenLow;
 
                         m_len_cached = Len;
 
@@ -331,10 +327,10 @@ namespace ByteLevelFileLibSupport
                 // bytes; the rest comes from the next call.
                 if ((iBytesWanted + m_iPos) > m_iBytesInBuffer)
                 {
-                    iBytes = (int)m_iBytesInBuffer - (int)m_iPos;
+                    iBytes = m_iBytesInBuffer - m_iPos;
                 }
 
-                Buffer.BlockCopy(m_byteOutBuffer, (int)m_iPos, buffer, (int)iOffset, (int)iBytes);
+                Buffer.BlockCopy(m_byteOutBuffer, m_iPos, buffer, iOffset, iBytes);
 
                 iBytesRead += iBytes;
 
@@ -361,7 +357,7 @@ namespace ByteLevelFileLibSupport
                 {
                     ByteLevelComCtrl.GetDiffBytes2(i32BufferIndex, m_byteOutBuffer, (uint)_outBufferSize, out BytesReadFromGetCall);
 
-                    m_i64BytesReadFromBackupFileNT += (long)BytesReadFromGetCall;
+                    m_i64BytesReadFromBackupFileNT += BytesReadFromGetCall;
 
                     if (BytesReadFromGetCall > 0)
                     {
