@@ -358,7 +358,7 @@ namespace AlneMex
                 szData = DateTime.Now.Ticks.ToString() + ":" + szData;
 
                 // ensure that the string doesnt overflow the buffer
-                if (szData.Length >= 16384)
+                if (szData.Length >= BUFFER_SIZE_CHARS)
                 {
                     szData = szData.Substring(0, 16382);
                 }
