@@ -37,7 +37,7 @@ namespace DDSServerNotifications
 
         public static readonly int _anonymousAuthenticationType = 0;
         public static readonly int _plainTextAuthenticationType = 1;
-        public static readonly int _ntmlAuthenticationType = 2;
+        public static readonly int _ntlmAuthenticationType = 2;
 
         private object _lock = new object();
 
@@ -74,10 +74,10 @@ namespace DDSServerNotifications
 
 
                 val = topRegKey.GetValue("SMTPServer_SendUsing");
-                int using_i;
-                if (val != null && int.TryParse(val.ToString(), out using_i))
+                int sendUsing;
+                if (val != null && int.TryParse(val.ToString(), out sendUsing))
                 {
-                    _sendUsing = using_i;
+                    _sendUsing = sendUsing;
                 }
 
 
@@ -406,7 +406,7 @@ namespace DDSServerNotifications
                 {
                     smtpClient.Credentials = new NetworkCredential(_smtpUsername, _smtpPassword);
                 }
-                else if (_authenticationType == _ntmlAuthenticationType)
+                else if (_authenticationType == _ntlmAuthenticationType)
                 {
                     smtpClient.UseDefaultCredentials = true;
                 }
