@@ -21,9 +21,9 @@ namespace IPCClientLib
         #region Constructors
         public IPCClientEndPoint() { }
 
-        public IPCClientEndPoint(string endpointConfiguratioName)
+        public IPCClientEndPoint(string endpointConfigurationName)
         {
-            _endpointConfigurationName = endpointConfiguratioName;
+            _endpointConfigurationName = endpointConfigurationName;
         }
         #endregion
 

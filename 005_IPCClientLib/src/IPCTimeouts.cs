@@ -9,9 +9,9 @@ namespace IPCClientLib
     /// </summary>
     public class IPCTimeouts
     {
-        private static readonly int _defautlTimeout = 120000;  // 2 minutes
+        private static readonly int _defaultTimeout = 120000;  // 2 minutes
         private static readonly int _minTimeout = 60000;  // 1 minute min, in case we can't parse the file...
-        private const int _millsecondsPerMinute = 60000;
+        private const int _millisecondsPerMinute = 60000;
         private const double _bytesPerMegabyte = 1048576.0; // 2^20
         /// <summary>
         /// For example, 10 MB with a factor of 1.0 gives 600000 ms; 100 KB would give about 5859
@@ -19,7 +19,7 @@ namespace IPCClientLib
         /// </summary>
         public static int CalculateTimeoutFromFileSize(Int64 fileSizeBytes)
         {
-            int tm = _defautlTimeout;
+            int tm = _defaultTimeout;
             try
             {
                 #region Get the time/size factor
@@ -30,7 +30,7 @@ namespace IPCClientLib
 
                 double dTm = fileSizeBytes;  // cast to double which conversion also takes the Int64/Int32 data size into account
                 dTm /= _bytesPerMegabyte;  // Convert to megabytes
-                dTm *= IPCDataSizeTimeoutFactor * _millsecondsPerMinute;  // Calculate the timeout in milliseconds (note that we use the IPCDataSizeTimeoutFactor time/data ratio)
+                dTm *= IPCDataSizeTimeoutFactor * _millisecondsPerMinute;  // Calculate the timeout in milliseconds (note that we use the IPCDataSizeTimeoutFactor time/data ratio)
 
                 // Very large sizes get the largest timeout an int holds.
                 tm = (int)Math.Min(dTm, int.MaxValue);
@@ -40,7 +40,7 @@ namespace IPCClientLib
             }
             catch (Exception)
             {
-                tm = _defautlTimeout;
+                tm = _defaultTimeout;
             }
             return tm;
         }
