@@ -105,7 +105,7 @@ namespace LBClientManager
 
       this.labelAbout1.Text = m_szDescription + ".\r\n\r\nCopyright (C) 2002-2014 TelroLin Software Limited.\r\n\r\n" +
         "All rights reserved.";
-      this.labelAbout1.Text += "\r\n\r\nBuild: " + Application.ProductVersion.ToString();
+      this.labelAbout1.Text += "\r\n\r\nBuild: " + Application.ProductVersion;
 
       this.labelAbout1.Text += "\r\n\r\nWarning: This software is protected by international copyright laws and treaties. Unauthorized " +
         "reproduction, distribution or reverse engineering of this product may result in civil or criminal penalties.";
