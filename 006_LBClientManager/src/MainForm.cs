@@ -997,8 +997,7 @@ namespace LBClientManager
       // The resource names include the default namespace "LBClientManager". If an image is renamed
       // or moved, the stream is null and the Bitmap constructor throws.
       System.IO.Stream stream = this.GetType().Assembly.GetManifestResourceStream(resourceName);
-      Bitmap img = new Bitmap(stream);
-      this.pictureBoxStatus.Image = img;
+      this.pictureBoxStatus.Image = new Bitmap(stream);
     }
 
     private bool AreServicesRunning()
