@@ -269,8 +269,7 @@ namespace RSRepoXFer
             {
 
                 // filescopied must not be null here; only its count is shown.
-                long count = filescopied.Count;
-                FinishForm.SummaryInformationLabel.Text = "Backup finished. Copied " + count.ToString() + " files.";
+                FinishForm.SummaryInformationLabel.Text = "Backup finished. Copied " + filescopied.Count.ToString() + " files.";
             }
 
             // The form is rebuilt after every run. Once a CalcForm is disposed it cannot be shown
