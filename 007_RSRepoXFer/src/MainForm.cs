@@ -180,13 +180,13 @@ namespace RSRepoXFer
         private void Temp_EV_calcPrompt(bool close)
         {
 
-            MethodInvoker ctxSetLabel = null;
+            MethodInvoker ctxCalcPrompt = null;
 
             if (this.InvokeRequired)
             {
-                // ctxSetLabel was just set to null, so this test is always true.
-                if (ctxSetLabel == null)
-                    ctxSetLabel =
+                // ctxCalcPrompt was just set to null, so this test is always true.
+                if (ctxCalcPrompt == null)
+                    ctxCalcPrompt =
                         delegate ()
                         {
                             CalcPrompt_ThreadUnsafe(close);
@@ -194,7 +194,7 @@ namespace RSRepoXFer
 
                 // Invoke blocks until the UI thread has run the delegate. The worker does not go
                 // on until the dialog has been shown or hidden.
-                this.Invoke(ctxSetLabel);
+                this.Invoke(ctxCalcPrompt);
                 return;
             }
             else
@@ -229,18 +229,18 @@ namespace RSRepoXFer
         private void Temp_EV_copyComplete(List<Win32FUtils.LXCopy.ST_CopyFileDetails> filescopied)
         {
 
-            MethodInvoker ctxSetLabel = null;
+            MethodInvoker ctxCopyComplete = null;
 
             if (this.InvokeRequired)
             {
-                if (ctxSetLabel == null)
-                    ctxSetLabel =
+                if (ctxCopyComplete == null)
+                    ctxCopyComplete =
                         delegate ()
                         {
                             CopyComplete_ThreadUnsafe(filescopied);
                         };
 
-                this.Invoke(ctxSetLabel);
+                this.Invoke(ctxCopyComplete);
                 return;
             }
             else
