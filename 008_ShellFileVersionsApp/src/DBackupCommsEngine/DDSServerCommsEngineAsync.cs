@@ -949,7 +949,7 @@ namespace DBackupCommsEngine
 					this.m_sb.Append(Encoding.Unicode.GetString(this._bufferStreamRxBuffer, this.m_iHeaderSizeInBytes, (int) (m_lTotalBytesReceived - lOddBytes)));
 					if (lOddBytes == 1)
 					{
-						this._rawBuffer[0] = (byte) _bufferStreamRxBuffer[lSaveReceived - 1]; //Move the odd byte to the Rx[0] location.
+						this._rawBuffer[0] = _bufferStreamRxBuffer[lSaveReceived - 1]; //Move the odd byte to the Rx[0] location.
 					}
 					this.m_lCurrentBufferContentLength = lOddBytes;
 				}
@@ -4010,7 +4010,7 @@ namespace DBackupCommsEngine
 							ClientName = tokens[0];
 
 							uint setID;
-							uint retVal = (uint)m_BackupDataManager.CreateBackupSet(ClientName, tokens[1], uint.Parse(tokens[2]), out setID);
+							uint retVal = m_BackupDataManager.CreateBackupSet(ClientName, tokens[1], uint.Parse(tokens[2]), out setID);
 							if (retVal == 0)
 							{
 								System.Diagnostics.Trace.WriteLine("Server CreateBackupSet OK: " + tokens[1]);
@@ -4086,7 +4086,7 @@ namespace DBackupCommsEngine
 				{
 					alertMessage = String.Format("Warning: Backup failed to start at {0} {1} for client {2}.", DateTime.Now.ToShortDateString(), DateTime.Now.ToShortTimeString(), BackupDataManager.MachineNameFromClientName(ClientName));
 				}
-				this._eventAsyncAlert(this, new DDSServerCommsEngineAsyncEvents_AsyncAlertArgs("Scheduled Backup Start Alert", alertMessage, (DDSErrorLib.DDSErrors.DDSERROR) ddsError, false));
+				this._eventAsyncAlert(this, new DDSServerCommsEngineAsyncEvents_AsyncAlertArgs("Scheduled Backup Start Alert", alertMessage, ddsError, false));
 			}
 			return bRetval;
 		}
@@ -4190,7 +4190,7 @@ namespace DBackupCommsEngine
 				}
 
 				// Attempt the commit..
-				uint retVal = (uint)this.m_BackupDataManager.CloseBackupSet(szMachineName, uint.Parse(tokens[1]), bCancel, dateFileHint);
+				uint retVal = this.m_BackupDataManager.CloseBackupSet(szMachineName, uint.Parse(tokens[1]), bCancel, dateFileHint);
 				if (retVal == 0)
 				{
 					// Update the stats (completed / cancelled)
@@ -4263,7 +4263,7 @@ namespace DBackupCommsEngine
 					{
 						alertMessage = String.Format("Warning: Scheduled backup failed to compelete at {0} {1} for client {2}.", DateTime.Now.ToShortDateString(), DateTime.Now.ToShortTimeString(), BackupDataManager.MachineNameFromClientName(szMachineName));
 					}
-					this._eventAsyncAlert(this, new DDSServerCommsEngineAsyncEvents_AsyncAlertArgs("Scheduled Backup End Alert", alertMessage, (DDSErrorLib.DDSErrors.DDSERROR) ddsError, false));
+					this._eventAsyncAlert(this, new DDSServerCommsEngineAsyncEvents_AsyncAlertArgs("Scheduled Backup End Alert", alertMessage, ddsError, false));
 				}
 			}
 			else
