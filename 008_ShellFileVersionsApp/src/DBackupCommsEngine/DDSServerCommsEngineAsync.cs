@@ -93,7 +93,6 @@ namespace DBackupCommsEngine
 		public DDSServerCommsEngineAsync( Stream workerStream, BackupDataManager backupDataManager, bool bLicenseOK, byte[] PWKey, byte[] PWIV, string szComputerName, string productKey, System.Net.IPEndPoint remoteEndPoint)
 		{
 			m_log = new DDSErrorLib.LBLogger("DDSServerCommsEngineAsync");
-			int structSize = System.Runtime.InteropServices.Marshal.SizeOf(this.currentMsgHeader) ;
 
 			// Save the incoming remote endpoint
 			_remoteEndPoint = remoteEndPoint;
@@ -1864,8 +1863,7 @@ namespace DBackupCommsEngine
 				this.currentMsgHeader.szSignature = CommsEngine.szDDSMsgSignature;
 				this.currentMsgHeader.msgType = DBackupMsgType.DBackupMsgType_RequestFailure;
 				this.currentMsgHeader.dataType = DBackupMsgDataType.DBackupMsgDataType_Literal;
-				var errorCode = DDSErrorLib.DDSErrors.DDSERROR.DDSERROR_ACCESS_DENIED;
-				this.currentMsgHeader.lDataSize = (int) errorCode;
+				this.currentMsgHeader.lDataSize = (int) DDSErrorLib.DDSErrors.DDSERROR.DDSERROR_ACCESS_DENIED;
 				long lSendSize = MsgHeaderToByteBuffer(this._rawBuffer, currentMsgHeader);
 				this.m_lTotalBytesInBufferTxed = 0;
 				this.m_lTotalBytesInBufferToTx = (int) lSendSize;
@@ -2589,8 +2587,7 @@ namespace DBackupCommsEngine
 				this.currentMsgHeader.msgType = DBackupMsgType.DBackupMsgType_DDSServer_FileExistsResponse;
 				this.currentMsgHeader.dataType = DBackupMsgDataType.DBackupMsgDataType_Literal;
 				this.currentMsgHeader.lDataSize = lTotalStreamSize;
-				string szDataAndVersion = string.Format("{0}{1};{2}{3}", DiffStreamLengthHeaderString, lDiffDefStreamLength.ToString(), VersionHeaderString, iVersion.ToString());
-				this.currentMsgHeader.szExtraData = szDataAndVersion; 
+				this.currentMsgHeader.szExtraData = string.Format("{0}{1};{2}{3}", DiffStreamLengthHeaderString, lDiffDefStreamLength.ToString(), VersionHeaderString, iVersion.ToString());
 
 				// Get the size of the header, and mark it with the new string length!!!
 				long lSendSize = MsgHeaderToByteBuffer(this._rawBuffer, currentMsgHeader);
