@@ -314,9 +314,9 @@ namespace DBackupCommsEngine
 					uint lRetDDSOFFSET = 0;
 					uint lRetDDSSIZE = 0;
 
-					String textFilePath = System.IO.Path.GetDirectoryName(this.tempFilePathname);
+					String tempFileDirectory = System.IO.Path.GetDirectoryName(this.tempFilePathname);
 					String newRandomNameForOriginalTempFile = System.IO.Path.GetRandomFileName();
-					String newFullPathForOriginalTempFile = System.IO.Path.Combine(textFilePath, newRandomNameForOriginalTempFile);
+					String newFullPathForOriginalTempFile = System.IO.Path.Combine(tempFileDirectory, newRandomNameForOriginalTempFile);
 
 					System.IO.File.Move(this.tempFilePathname, newFullPathForOriginalTempFile);
 
@@ -327,7 +327,7 @@ namespace DBackupCommsEngine
 					string LBDFileName;
 					CreateTempFile(dbackupPathForLBDSaveInDDS, out LBDFileName);
 
-					string computedDiffPath = System.IO.Path.Combine(textFilePath, LBDFileName);
+					string computedDiffPath = System.IO.Path.Combine(tempFileDirectory, LBDFileName);
 
 					int iTempIdx = this.m_szTextData.IndexOf("|V=");
 					if(iTempIdx == -1)
@@ -367,7 +367,7 @@ namespace DBackupCommsEngine
 						// Do a bad file copy to the right folder!
 						try
 						{
-							string badFilesDestinationDirectory = textFilePath + "\\BadFiles";
+							string badFilesDestinationDirectory = tempFileDirectory + "\\BadFiles";
 							if(!System.IO.Directory.Exists(badFilesDestinationDirectory))
 							{
 								try
