@@ -376,9 +376,9 @@ private void InitFromRegistry()
     {
         // Now the data is all in the matching registry value
         string szKey = ServerInstanceInfo.InstanceRegistryKey;
-        bool bReadOnly = true;
+        bool bWritable = true;
         object objValue = "";
-        key = Registry.LocalMachine.OpenSubKey(szKey, bReadOnly);
+        key = Registry.LocalMachine.OpenSubKey(szKey, bWritable);
 
         // Get the HoursBetweenMaintenance (7 days by default)
         objValue = key.GetValue("HoursBetweenMaintenance");
@@ -1071,9 +1071,9 @@ void SetNextMaintenanceTime()
     IFormatProvider _ifp = new System.Globalization.CultureInfo("en-GB", true);           
     
     string szKey = ServerInstanceInfo.InstanceRegistryKey;
-    bool bReadOnly = true;
+    bool bWritable = true;
     RegistryKey key;
-    key = Registry.LocalMachine.OpenSubKey(szKey, bReadOnly);
+    key = Registry.LocalMachine.OpenSubKey(szKey, bWritable);
     
     key.SetValue("NextMaintenanceTime", m_dtNextDDSMaintenanceTime.ToString("d", _ifp) + " " + m_dtNextDDSMaintenanceTime.ToShortTimeString());
 
@@ -1088,9 +1088,9 @@ void SetNextBackupSetReportTime()
     IFormatProvider _ifp = new System.Globalization.CultureInfo("en-GB", true);           
     
     string szKey = ServerInstanceInfo.InstanceRegistryKey;
-    bool bReadOnly = true;
+    bool bWritable = true;
     RegistryKey key;
-    key = Registry.LocalMachine.OpenSubKey(szKey, bReadOnly);
+    key = Registry.LocalMachine.OpenSubKey(szKey, bWritable);
     
     key.SetValue("NextBackupSetReportTime", _dtNextBackupSetReportTime.ToString("d", _ifp) + " " + _dtNextBackupSetReportTime.ToShortTimeString());
 
