@@ -518,7 +518,7 @@ bool IsSystemIdle()
     
     try
     {
-        string szLastClientTransactionTime = (string)(object)DDSServerCommsEngineAsync.m_Stats.GetStat("LastRestoreTime");
+        string szLastClientTransactionTime = (string)DDSServerCommsEngineAsync.m_Stats.GetStat("LastRestoreTime");
         // The system counts as busy when the last restore was less than the configured idle
         // minutes ago. A missing stat, "Unknown" or an unparseable time leaves it treated as idle,
         // because the catch below keeps the default of true.
@@ -959,8 +959,8 @@ bool DoDDSMaintenance()
         
         if(m_backupDataManager.GetFreeDiskSpace(DDSDrive, out ulFreeDiskSpaceHighWord, out ulFreeDiskSpaceLowWord))
         {
-            ulong   ulHigh = (ulong)ulFreeDiskSpaceHighWord;
-            ulong   ulLow = (ulong)ulFreeDiskSpaceLowWord;
+            ulong   ulHigh = ulFreeDiskSpaceHighWord;
+            ulong   ulLow = ulFreeDiskSpaceLowWord;
             // Free space comes back as two 32-bit halves. For example, high 1 and low 0 gives
             // 4294967296 bytes, which is 4 GB.
             ulong   ulFreeSpaceBefore = (ulHigh << 32) + ulLow;
@@ -986,8 +986,8 @@ bool DoDDSMaintenance()
 	
 	    if(m_backupDataManager.GetFreeDiskSpace(DDSDrive, out ulFreeDiskSpaceHighWord, out ulFreeDiskSpaceLowWord))
         {
-            ulong   ulHigh = (ulong)ulFreeDiskSpaceHighWord;
-            ulong   ulLow = (ulong)ulFreeDiskSpaceLowWord;
+            ulong   ulHigh = ulFreeDiskSpaceHighWord;
+            ulong   ulLow = ulFreeDiskSpaceLowWord;
             ulong   ulFreeSpaceBefore = (ulHigh << 32) + ulLow;
             
             double dblFSA = ulFreeSpaceBefore;
@@ -1105,8 +1105,8 @@ void SetNextBackupSetReportTime()
         uint          ulFreeDiskSpaceHighWord = 0;
         
         m_backupDataManager.GetFreeDiskSpace(DDSDrive, out ulFreeDiskSpaceHighWord, out ulFreeDiskSpaceLowWord);
-        ulong   ulHigh = (ulong)ulFreeDiskSpaceHighWord;
-        ulong   ulLow = (ulong)ulFreeDiskSpaceLowWord;
+        ulong   ulHigh = ulFreeDiskSpaceHighWord;
+        ulong   ulLow = ulFreeDiskSpaceLowWord;
         DiskSpace = (ulHigh << 32) + ulLow;
         
         // Ten bytes are added to the current free space.
@@ -1192,8 +1192,8 @@ ulong GetDiscardBytesRequired()
     	return 0;	//cant determine so steer clear.
     }
     
-    ulong ulHigh = (ulong)ulFreeDiskSpaceHigh;
-    ulong ulLow = (ulong)ulFreeDiskSpaceLow;
+    ulong ulHigh = ulFreeDiskSpaceHigh;
+    ulong ulLow = ulFreeDiskSpaceLow;
     ulong ulFreeDiskSpaceBytes = (ulHigh << 32) + ulLow;
     DDSServerCommsEngineAsync.m_Stats.SetStat("FreeDriveSpace", ToGBString(ulFreeDiskSpaceBytes));
 
