@@ -988,9 +988,9 @@ bool DoDDSMaintenance()
         {
             ulong   ulHigh = ulFreeDiskSpaceHighWord;
             ulong   ulLow = ulFreeDiskSpaceLowWord;
-            ulong   ulFreeSpaceBefore = (ulHigh << 32) + ulLow;
+            ulong   ulFreeSpaceAfter = (ulHigh << 32) + ulLow;
             
-            double dblFSA = ulFreeSpaceBefore;
+            double dblFSA = ulFreeSpaceAfter;
             dblFSA = dblFSA / (1024.0*1024.0*1024.0);
         
             _Events.AddEvent("Periodic maintenance complete.\r\n\r\nFinal free backup drive space = " + dblFSA.ToString("#,#0.0;(#,#0.0);Zero") + " GB.");
