@@ -55,7 +55,7 @@ namespace DDSServer
 		public DDSServerUDPBroadcaster()
 		{
 			// This registers the counter that BroadcastMsg increments once per successful send.
-			DBackupCommsEngine.DDSServerCommsEngineAsync.m_Stats.RegisterStat("TotalUPDBroadcasts", (int)0);
+			DBackupCommsEngine.DDSServerCommsEngineAsync.m_Stats.RegisterStat("TotalUPDBroadcasts", 0);
 		}
 
 		// Get UDP settings from registry
@@ -248,7 +248,7 @@ namespace DDSServer
 
 						socket.Send(bytes, bytes.Length, groupEP);
 
-						DBackupCommsEngine.DDSServerCommsEngineAsync.m_Stats.AddStat("TotalUPDBroadcasts", (int)1);
+						DBackupCommsEngine.DDSServerCommsEngineAsync.m_Stats.AddStat("TotalUPDBroadcasts", 1);
 
 						m_log.Log("Sent UDP alive on " + addressList.AddressList[i] + ":" + m_iUDPPort);
 
