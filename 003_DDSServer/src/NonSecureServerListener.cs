@@ -83,7 +83,7 @@ namespace DDSServer
 				{
 					// Stats and start time are registered again on every restart of the outer
 					// loop.
-					DBackupCommsEngine.DDSServerCommsEngineAsync.m_Stats.RegisterStat("ServerConnections", (int)0);
+					DBackupCommsEngine.DDSServerCommsEngineAsync.m_Stats.RegisterStat("ServerConnections", 0);
 
 					//Initialize server start time
 					DBackupCommsEngine.DDSServerCommsEngineAsync.m_dtServerStartTime = DateTime.Now;
@@ -143,7 +143,7 @@ namespace DDSServer
 						// loop.
 						_allDone.WaitOne();
 
-						DBackupCommsEngine.DDSServerCommsEngineAsync.m_Stats.AddStat("ServerConnections", (int)1);
+						DBackupCommsEngine.DDSServerCommsEngineAsync.m_Stats.AddStat("ServerConnections", 1);
 					}
 				}
 				catch(ThreadInterruptedException e)
