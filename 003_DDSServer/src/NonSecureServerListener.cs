@@ -75,9 +75,9 @@ namespace DDSServer
 
 		public void DDSServerListener()
 		{
-			bool m_bDone = true;
+			bool bRunning = true;
 
-			while(m_bDone) // for restart on thread interrupt
+			while(bRunning) // for restart on thread interrupt
 			{
 				try
 				{
@@ -149,7 +149,7 @@ namespace DDSServer
 				catch(ThreadInterruptedException e)
 				{
 					Trace.WriteLine("DDSServer Listener exiting: " + e.Message);
-					m_bDone = false; // stopping 
+					bRunning = false; // stopping 
 				}
 				catch(Exception e)
 				{
@@ -161,7 +161,7 @@ namespace DDSServer
 					}
 					catch(ThreadInterruptedException)
 					{
-						m_bDone = false; // stopping
+						bRunning = false; // stopping
 					}
 				}
 				finally
