@@ -226,19 +226,19 @@ namespace DDSServer
 			int iDestPort = m_iGroupPort;
 			try
 			{
-				IPHostEntry addressList = Dns.Resolve(Dns.GetHostName());
+				IPHostEntry hostEntry = Dns.Resolve(Dns.GetHostName());
 				// One copy is sent from each local address, bound to m_iUDPPort. A failure on one
 				// address is logged and the loop continues. The method returns true if at least
 				// one send succeeded.
-				for(int i=0; i != addressList.AddressList.Length;i++)
+				for(int i=0; i != hostEntry.AddressList.Length;i++)
 				{
 					AdvUdpClient socket = null;
 
 					try
 					{
-						m_log.Log("Sending UDP alive on " + addressList.AddressList[i] + ":" + m_iUDPPort);
+						m_log.Log("Sending UDP alive on " + hostEntry.AddressList[i] + ":" + m_iUDPPort);
 
-						IPEndPoint ep = new IPEndPoint(addressList.AddressList[i], m_iUDPPort);
+						IPEndPoint ep = new IPEndPoint(hostEntry.AddressList[i], m_iUDPPort);
 
 						socket = new AdvUdpClient(ep,-1);
 
@@ -250,7 +250,7 @@ namespace DDSServer
 
 						DBackupCommsEngine.DDSServerCommsEngineAsync.m_Stats.AddStat("TotalUPDBroadcasts", 1);
 
-						m_log.Log("Sent UDP alive on " + addressList.AddressList[i] + ":" + m_iUDPPort);
+						m_log.Log("Sent UDP alive on " + hostEntry.AddressList[i] + ":" + m_iUDPPort);
 
 						bSuccess = true;
 					}
